@@ -4,8 +4,6 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using Gear;
 using Player;
-using GTFO.API;
-using GTFO.API.Resources;
 using HarmonyLib;
 using UnityEngine;
 using Skins.Config;
@@ -52,7 +50,7 @@ public static class SkinManager
     {
         // Subscribed once, from the static constructor, so reloads never add a second handler.
         // Backpack targets are set up again after every build.
-        GTFO.API.Events.OnBuilderDone += RegisterPlayerBackpackTargets;
+        Events.OnBuilderDone += RegisterPlayerBackpackTargets;
     }
 
     public static IEnumerator Initialize()
@@ -350,15 +348,15 @@ public static class SkinManager
 
     /// <summary>
     /// Frees every idle texture/mesh older than <see cref="ConfigMgr.UnloadIdleSeconds"/> (0 under
-    /// <see cref="eSkinUnloadMode.Eager"/>, so only currently-idle assets free immediately; or whatever the user
-    /// slider is set to under <see cref="eSkinUnloadMode.Idle"/>). No-op under <see cref="eSkinLoadMode.AllPublic"/>,
+    /// <see cref="eSkinUnloadMode.Immediate"/>, so only currently-idle assets free immediately; or whatever the user
+    /// slider is set to under <see cref="eSkinUnloadMode.Idle"/>). No-op under <see cref="eSkinLoadMode.Eager"/>,
     /// where assets are left resident for the whole session instead of going idle.
     /// </summary>
     public static void SweepIdle()
     {
-        if (ConfigMgr.SkinLoadMode == eSkinLoadMode.AllPublic) return;
+        if (ConfigMgr.SkinLoadMode == eSkinLoadMode.Eager) return;
 
-        var idleSeconds = ConfigMgr.SkinUnloadMode == eSkinUnloadMode.Eager ? 0f : ConfigMgr.UnloadIdleSeconds;
+        var idleSeconds = ConfigMgr.SkinUnloadMode == eSkinUnloadMode.Immediate ? 0f : ConfigMgr.UnloadIdleSeconds;
         var texturesFreed = TextureLibrary.SweepIdle(idleSeconds);
         var meshesFreed = MeshLibrary.SweepIdle(idleSeconds);
         if (texturesFreed + meshesFreed > 0)

@@ -1,9 +1,6 @@
-using Skins.Compat;
 using Skins.Data;
 using Skins.Config;
-using Skins.EosHooks;
 using Skins.Patches;
-using Skins.Patches.Gear;
 using Clonesoft.Json;
 using Skins.Manifest;
 using Skins.Textures;

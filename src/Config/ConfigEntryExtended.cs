@@ -8,8 +8,8 @@ namespace Skins.Config
         private ConfigEntry<T> _entry;
 
         /// <summary>
-        /// Only values set through this wrapper are clamped. The getter returns whatever the
-        /// underlying entry holds, including values stored before a rule was added.
+        /// Values set through this wrapper are clamped, and adding a rule clamps the value the
+        /// underlying entry already holds.
         /// </summary>
         public T Value
         {
@@ -36,7 +36,7 @@ namespace Skins.Config
         {
             if (_rules.TryAdd(rule, ruleValue))
             {
-                Enforce(rule);
+                _entry.Value = Enforce(_entry.Value, rule);
                 return true;
             }
             else

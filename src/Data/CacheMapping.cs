@@ -22,9 +22,9 @@ public class CacheMapping<T> where T : Component
     public Dictionary<int, T> Cache => _cache;
 
     public bool Save(GameObject keyObj, T item, bool autoManageLifecycle = true) => Save(keyObj.GetInstanceID(), item, autoManageLifecycle);
-    public bool Save(Component keyComp, T item, bool autoManageLifecycle = true) => Save(keyComp.GetInstanceID(), item, autoManageLifecycle);
+    public bool Save(Component keyComp, T item, bool autoManageLifecycle = true, bool updateExisting = false) => Save(keyComp.GetInstanceID(), item, autoManageLifecycle, updateExisting);
     
-    public bool Save(int instanceID, T item, bool autoManageLifecycle = true)
+    public bool Save(int instanceID, T item, bool autoManageLifecycle = true, bool updateExisting = false)
     {
         if (autoManageLifecycle)
         {
@@ -34,9 +34,11 @@ public class CacheMapping<T> where T : Component
             hook.OnDestroyed += () => { Remove(instanceID); };
         }
         
-        // A duplicate id keeps the existing item and returns false, but the new hook is still
-        // added.
-        return _cache.TryAdd(instanceID, item);
+        // With updateExisting the new item replaces a cached one. Otherwise a duplicate id keeps the
+        // existing item and returns false, but the new hook is still added.
+        if (updateExisting)
+            _cache[instanceID] = item;
+        return updateExisting || _cache.TryAdd(instanceID, item);
     }
 
     public bool Remove(GameObject keyObj) => Remove(keyObj.GetInstanceID());

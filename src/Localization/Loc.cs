@@ -123,7 +123,7 @@ public static class Loc
     /// Falls back to the fallback locale only when the current locale has no file at all, not per
     /// missing key; misses return a visible marker string.
     /// </summary>
-    public static string T(string key)
+    public static string T(this string key)
     {
         var locale = CurrentLocale;
         if (!Translations.ContainsKey(locale))
@@ -171,7 +171,7 @@ public static class Loc
     /// <summary>
     /// Skipped if the text already has a localizer, so an existing binding is not duplicated.
     /// </summary>
-    public static bool AttachToTMP(Component target, string key)
+    public static bool AttachToTMP(this Component target, string key)
     {
         if (target.GetComponentInChildren<TMPro.TMP_Text>() is not { } tmpText)
             return false;

@@ -93,7 +93,7 @@ namespace Skins.Manifest
             _loadPath = Path.GetFullPath( Path.Combine( dirBase, Source ) );
             _cacheKey = TextureLibrary.CacheKey( _loadPath, Options.Value );
 
-            if ( ConfigMgr.SkinLoadMode == eSkinLoadMode.Preload )
+            if ( ConfigMgr.SkinLoadMode == eSkinLoadMode.Eager )
             {
                 RequestLoad();
             }
@@ -167,12 +167,12 @@ namespace Skins.Manifest
                 return;
             }
 
-            // The legacy path loads synchronously, evicts other cached textures and flushes right
-            // away. A failed load still calls FlushPending, which then clears the queue because
-            // nothing is cached.
+            // The legacy path loads synchronously into the shared cache and flushes right away. A
+            // failed load still calls FlushPending, which then clears the queue because nothing is
+            // cached.
             if ( ConfigMgr.DevEnables( eDevOpts.LegacyLoad ) )
             {
-                if ( TextureLibrary.Load( _loadPath, Options.Value, evictOthers: true ) == null )
+                if ( TextureLibrary.Load( _loadPath, Options.Value ) == null )
                 {
                     LogLoadFailure();
                 }

@@ -67,10 +67,10 @@ namespace Skins.Manifest
             var manifestDir = Path.GetDirectoryName(manifestPath);
             _absPath = Path.GetFullPath(Path.Combine(manifestDir, ResourcePath));
 
-            if ( ConfigMgr.SkinLoadMode == eSkinLoadMode.Preload )
+            if ( ConfigMgr.SkinLoadMode == eSkinLoadMode.Eager )
             {
-                // Preload evicts other meshes from the library while loading this one.
-                ResolvedMesh = MeshLibrary.LoadFromAssetBundle( _absPath, BundleAssetPath, evictOthers: true );
+                // Eager loads the mesh into the library now; it is cached and swept like any other.
+                ResolvedMesh = MeshLibrary.LoadFromAssetBundle( _absPath, BundleAssetPath );
                 LogLoadResult();
             }
 

@@ -32,7 +32,7 @@ public static class MeshLibrary
         // Paths are turned into full lower-case paths, so different spellings of the same bundle
         // share one key and one hold set.
         string bundleKey = NormalizeBundlePath(bundlePath);
-        var mesh = LoadFromAssetBundle(bundleKey, bundleAssetPath);
+        var mesh = LoadFromAssetBundle(bundlePath, bundleAssetPath);
         if (mesh == null)
         {
             return null;
@@ -164,7 +164,7 @@ public static class MeshLibrary
             return mesh;
         }
 
-        mesh = AssetBundleLoader.LoadAsset<Mesh>(bundleKey, bundleAssetPath);
+        mesh = AssetBundleLoader.LoadAsset<Mesh>(bundlePath, bundleAssetPath);
         if (mesh == null)
         {
             Logger.Warn($"[MeshLibrary] Asset '{bundleAssetPath}' not found in bundle '{bundlePath}'");

@@ -4,7 +4,6 @@ using Skins.Interop;
 using Skins.Utils;
 using Skins.Utils.Ext;
 using UnityEngine;
-using Logger = Skins.Utils.Logger;
 
 namespace Skins.Target
 {

@@ -8,7 +8,6 @@ using Skins.Utils;
 using Skins.Utils.Ext;
 using TMPro;
 using UnityEngine;
-using Logger = Skins.Utils.Logger;
 
 namespace Skins.Target
 {

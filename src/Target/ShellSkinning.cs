@@ -53,10 +53,10 @@ public class ShellSkinning
         var wsm = WeaponShellManager.Current;
         var prefab = shellType switch
         {
-            ShellTypes.Slug => wsm.m_shell_12_Gauge_prefab,
-            ShellTypes.C9mm => wsm.m_shell_9mm_prefab,
-            ShellTypes.C45ACP => wsm.m_shell_45_ACP_prefab,
-            ShellTypes.C338 => wsm.m_shell_338_prefab,
+            ShellTypes.ShellType_12_Gauge => wsm.m_shell_12_Gauge_prefab,
+            ShellTypes.ShellType_9mm => wsm.m_shell_9mm_prefab,
+            ShellTypes.ShellType_45_ACP => wsm.m_shell_45_ACP_prefab,
+            ShellTypes.ShellType_338 => wsm.m_shell_338_prefab,
             _ => null,
         };
         if (prefab == null)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using Skins.Hooks.Player;
 using UnityEngine;
 using static Skins.Config.ConfigMgr;
 using static System.Reflection.BindingFlags;

@@ -224,7 +224,7 @@ public static class TextureLibrary
         if (_textures.TryGetValue(key, out var cached))
             return cached;
 
-        var fullPath = NormalizePath(path);
+        var fullPath = Path.GetFullPath(path);
         if (!File.Exists(fullPath))
         {
             Logger.Warn($"[TextureLibrary] Texture not found: {path}");

@@ -59,7 +59,7 @@ public static class TextureLoader
             return;
         }
 
-        var normalized = TextureLibrary.NormalizePath(path);
+        var normalized = Path.GetFullPath(path);
         if (!File.Exists(normalized))
         {
             Logger.Warn($"[TextureLoader] Texture not found: {path}");

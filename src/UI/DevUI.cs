@@ -30,7 +30,7 @@ public class DevUI : MonoBehaviour
     {
         if (Instance != null)
         {
-            Api.Logger.Warn("[DevUI] Instance already exists, destroying new instance.");
+            Logger.Warn("[DevUI] Instance already exists, destroying new instance.");
             Destroy(gameObject);
             return;
         }
@@ -39,7 +39,7 @@ public class DevUI : MonoBehaviour
         Instance = this;   // First or only instance
 
         DontDestroyOnLoad(gameObject);
-        gameObject.name = $"{ModData.GUID}.DevUI";
+        gameObject.name = $"{Plugin.GUID}.DevUI";
         
         _canvas = gameObject.AddComponent<Canvas>();
         _canvas.renderMode = RenderMode.ScreenSpaceOverlay;
@@ -102,7 +102,7 @@ public class DevUI : MonoBehaviour
         _centerContainerImage = _centerContainer.AddComponent<Image>();
         _centerContainerImage.color = new Color(0, 0, 0, 0.95f);
         
-        if (TMPUtils.CreateTMPUGUI($"{ModData.GUID}.CenterTextDisplay", _centerContainer.transform,
+        if (TMPUtils.CreateTMPUGUI($"{Plugin.GUID}.CenterTextDisplay", _centerContainer.transform,
                 out TextMeshProUGUI tp))
         {
             tp.enableAutoSizing = true;

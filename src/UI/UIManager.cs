@@ -4,7 +4,6 @@ using HarmonyLib;
 using Skins.Utils;
 using TMPro;
 using Skins.Data;
-using Skins.Api;
 using Skins.Manifest;
 using Skins.Textures;
 using Skins.UI.Menu;
@@ -65,7 +64,7 @@ namespace Skins.UI
 
             foreach (InventorySlot slot in GearSlots)
             {
-                Api.Logger.Debug($"[UIManager.OpenOfflineGearSkinSelect] Setting up skin select for slot {slot}");
+                Logger.Debug($"[UIManager.OpenOfflineGearSkinSelect] Setting up skin select for slot {slot}");
 
                 string bpName = LocaleUtils.GetSlotGearSelectLocalizedText(slot);
                 
@@ -131,7 +130,7 @@ namespace Skins.UI
         {
             if (item is not SkinSelectionPopupItem skinItem)
             {
-                Api.Logger.Warn("[UIManager] OnSkinSelected called with non-skin item.");
+                Logger.Warn("[UIManager] OnSkinSelected called with non-skin item.");
                 return;
             }
 
@@ -140,7 +139,7 @@ namespace Skins.UI
             // key the choice on.
             if (!ctx.OfflineGearId.HasValue)
             {
-                Api.Logger.Warn($"[UIManager] Selected skin for item with no offline gear id - context: {ctx}");
+                Logger.Warn($"[UIManager] Selected skin for item with no offline gear id - context: {ctx}");
                 return;
             }
             
@@ -155,7 +154,7 @@ namespace Skins.UI
             }
             else
             {
-                Api.Logger.Warn("[UIManager] Cannot save skin selection because UserConfig.Instance is null.");
+                Logger.Warn("[UIManager] Cannot save skin selection because UserConfig.Instance is null.");
             }
             
             // Now apply
@@ -218,16 +217,16 @@ namespace Skins.UI
                 rt.Translate(new Vector3(32f, 0, 0));
                 
                 // Legacy lobby compat
-                if (PluginUtils.IsPluginLoaded("dev.example.gtfo.legacylobby"))
+                if (PluginUtils.IsPluginLoaded(Plugin.GUID_LEGACY_LOBBY))
                     rt.Translate(new Vector3(83, 160f, 0f));
 
                 GuiUtils.FixLobbyScrollItem(
-                    cmItem: skinSelectLobby,
-                    width: rt.sizeDelta.x * 0.4f,
-                    fontSize: 12f,
-                    warnChance: 4f
+                    item: skinSelectLobby,
+                    newX: rt.sizeDelta.x * 0.4f,
+                    leftLineThickness: 12f,
+                    lineThickness: 4f
                 );
-                GuiUtils.SetItemColor(skinSelectLobby, accent: AccentColor, text: Color.white);
+                GuiUtils.SetItemColor(skinSelectLobby, spriteColor: AccentColor, textColorAll: Color.white);
             }
 
             Loc.TrySetExistingTMP(skinSelectLobby, "ui.skinsButton");
@@ -274,7 +273,7 @@ namespace Skins.UI
         [HarmonyPriority(Priority.VeryHigh)]
         private static void AddHotReloadButton(CM_PageSettings __instance)
         {
-            Api.Logger.Warn("Uhh... maybe TheArchive should find a better way to store offset, because I hate to have to take VeryHigh priority ;)");
+            Logger.Warn("Uhh... maybe TheArchive should find a better way to store offset, because I hate to have to take VeryHigh priority ;)");
         }
 
         private static void OnPageMenuSettingReloadSkins(int _)
@@ -290,7 +289,7 @@ namespace Skins.UI
         {
             if (Plugin.UnityBehaviourProcess == null)
             {
-                Api.Logger.Error("[UIManager] Cannot reload skins because UnityBehaviourProcess is null.");
+                Logger.Error("[UIManager] Cannot reload skins because UnityBehaviourProcess is null.");
                 return;
             }
             

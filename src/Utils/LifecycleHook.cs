@@ -1,4 +1,3 @@
-using Skins.Compat;
 using Skins.Data;
 using Skins.Interop;
 using UnityEngine;

@@ -13,7 +13,7 @@ namespace Skins.Utils
         /// <summary>
         /// Cleans common Unity/Il2Cpp naming artifacts from a string.
         /// </summary>
-        public static string GetCleanName(string name)
+        public static string GetCleanName(this string name)
         {
             return CleanPattern.Replace(name, "");
         }

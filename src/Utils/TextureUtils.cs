@@ -44,7 +44,7 @@ namespace Skins.Utils
             return Sprite.Create(tex, new Rect(0f, 0f, tex.width, tex.height), new Vector2(0.5f, 0.5f));
         }
 
-        public static Sprite SpriteFromTexture2D(Texture2D tex)
+        public static Sprite SpriteFromTexture2D(this Texture2D tex)
         {
             var width = (float)tex.width;
             var height = (float)tex.height;

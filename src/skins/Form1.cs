@@ -162,6 +162,19 @@ namespace skins
             // 400.
             SetImage(this.PictureBox1, (int)Math.Round(this.PictureBox1.Width / 2.0 - 50), 0, 100, 20, this.picSrcPlEdit, ref srcX, ref srcY);
         }
+
+        // Copies the w x h block at (srcX, srcY) of src's picture onto dest's picture at (x, y). dest keeps
+        // one bitmap of its own size, made anew when it has none or was resized, so the pieces add up.
+        private void SetImage(System.Windows.Forms.PictureBox dest, int x, int y, int w, int h, System.Windows.Forms.PictureBox src, ref int srcX, ref int srcY)
+        {
+            if (dest.Image == null || dest.Image.Size != dest.Size)
+            {
+                dest.Image = new Bitmap(dest.Width, dest.Height);
+                this.Destination_g = Graphics.FromImage(dest.Image);
+            }
+            this.Destination_g.DrawImage(src.Image, new Rectangle(x, y, w, h), new Rectangle(srcX, srcY, w, h), GraphicsUnit.Pixel);
+            dest.Invalidate();
+        }
 		#endregion
 	}
 }

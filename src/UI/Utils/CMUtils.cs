@@ -1,5 +1,6 @@
 using System;
 using CellMenu;
+using UnityEngine;
 using UnityEngine.Events;
 
 namespace Skins.UI.Utils;
@@ -18,5 +19,23 @@ public static class CMUtils
         item.OnBtnPressCallback = onClick;
         if (onHover is not null)
             item.OnBtnHoverChanged = onHover;
+    }
+
+    /// <summary>
+    /// Makes a submenu button from the prefab where the settings page puts its own submenu
+    /// buttons, each 80 units below the one before.
+    /// </summary>
+    public static CM_Item? CreateSingleButton(this CM_PageSettings page, GameObject prefab, string text)
+    {
+        var button = page.m_guiLayer
+            .AddRectComp(prefab, GuiAnchor.TopLeft, new Vector2(70f, page.m_subMenuItemOffset), page.m_movingContentHolder)
+            ?.TryCast<CM_Item>();
+        if (button == null)
+            return null;
+
+        button.SetScaleFactor(0.85f);
+        button.SetText(text);
+        page.m_subMenuItemOffset -= 80f;
+        return button;
     }
 }
