@@ -351,17 +351,23 @@ namespace UnityEngine
             obj.Destroyed = true;
         }
 
-        /// <summary>Clones a game object with its children and components; references inside the tree point to the clones.</summary>
+        /// <summary>
+        /// Clones a game object with its children and components, references inside the tree pointing to the clones.
+        /// As in the engine, a script component is made anew and takes only its public fields from the original.
+        /// </summary>
         internal static GameObject CloneTree(GameObject original, Transform parent, bool worldPositionStays)
         {
             var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
             var clone = CloneObjects(original, map);
             clone.name = original.name + " (Clone)";
-            foreach (var (_, copy) in map)
+            foreach (var (source, copy) in map)
                 if (copy is Component comp)
                     for (var t = comp.GetType(); t != typeof(Component); t = t.BaseType)
-                        foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                            if (f.GetValue(comp) is Object o && map.TryGetValue(o, out var mapped)) f.SetValue(comp, mapped);
+                    {
+                        var flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly | (IsEngineType(t) ? BindingFlags.NonPublic : 0);
+                        foreach (var f in t.GetFields(flags).Where(f => !f.IsInitOnly))
+                            f.SetValue(comp, CopyValue(f.GetValue(source), map));
+                    }
             clone.transform.SetParent(parent, worldPositionStays);
             if (clone.activeInHierarchy)
                 foreach (var comp in Tree(clone).Where(g => g.activeInHierarchy).SelectMany(g => g.Components.ToList()))
@@ -369,14 +375,34 @@ namespace UnityEngine
             return clone;
         }
 
+        private static bool IsEngineType(Type t) => t.Namespace is "UnityEngine" or "UnityEngine.UI" or "TMPro";
+
+        private static object CopyValue(object value, Dictionary<Object, Object> map)
+        {
+            switch (value)
+            {
+                case Object o: return map.GetValueOrDefault(o, o);
+                case Array array:
+                    var copy = (Array)array.Clone();
+                    for (var i = 0; i < copy.Length; i++) copy.SetValue(CopyValue(copy.GetValue(i), map), i);
+                    return copy;
+                case IEnumerable items when value.GetType().IsGenericType && value.GetType().GetMethod("Add") is { } add && add.GetParameters().Length == 1:
+                    var list = Activator.CreateInstance(value.GetType());
+                    foreach (var item in items) add.Invoke(list, new[] { CopyValue(item, map) });
+                    return list;
+                default: return value;
+            }
+        }
+
         private static GameObject CloneObjects(GameObject original, Dictionary<Object, Object> map)
         {
-            var go = (GameObject)original.CloneObject();
-            typeof(GameObject).GetField(nameof(GameObject.Components), BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(go, new List<Component>());
+            var go = new GameObject(original.name);
+            go.Components.Clear();
+            if (!original.activeSelf) go.SetActive(false);
             map[original] = go;
             foreach (var comp in original.Components)
             {
-                var copy = (Component)comp.CloneObject();
+                var copy = IsEngineType(comp.GetType()) ? (Component)comp.CloneObject() : (Component)Activator.CreateInstance(comp.GetType(), true);
                 copy.gameObject = go;
                 go.Components.Add(copy);
                 map[comp] = copy;
@@ -386,7 +412,11 @@ namespace UnityEngine
                     typeof(Transform).GetField("_parent", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(t, null);
                     typeof(Transform).GetField(nameof(Transform.Children), BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(t, new List<Transform>());
                 }
-                else if (copy is Behaviour b) Behaviours.Add(b);
+                else if (copy is Behaviour b)
+                {
+                    typeof(Behaviour).GetField("_enabled", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(b, ((Behaviour)comp).enabled);
+                    Behaviours.Add(b);
+                }
             }
             foreach (var child in original.transform.Children)
                 CloneObjects(child.gameObject, map).transform.SetParent(go.transform, false);
