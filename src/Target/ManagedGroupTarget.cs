@@ -132,7 +132,7 @@ namespace Skins.Target
 
         private void InitializeMagPoolTarget(GameObject ins)
         {
-            foreach (var rend in ins.GetComponentsInChildren<MeshRenderer>())
+            foreach (var rend in ins.GetComponentsInChildren<MeshRenderer>(true))
             {
                 InitializeMagPoolRendererTarget(rend.gameObject);
             }

@@ -19,6 +19,7 @@ public static class GameHost
 {
     public const float FrameTime = 1f / 60;
     public const uint TakenTextBlockId = 67676768;
+    public const uint ClothesTextBlockId = 2;
 
     public static CM_PageSettings SettingsPage;
     public static CM_PageLoadout LoadoutPage;
@@ -98,7 +99,7 @@ public static class GameHost
     /// Gear as the game builds it: a part holder over the gear's item, whose parts each carry a renderer, and
     /// OnAllPartsSpawned once it is whole; the item goes into the local backpack.
     /// </summary>
-    private static void SpawnGear(InventorySlot slot, uint offlineId, string name, uint shellCasingId, bool gun)
+    public static ItemEquippable SpawnGear(InventorySlot slot, uint offlineId, string name, uint shellCasingId, bool gun)
     {
         var range = new GearIDRange { PlayfabItemInstanceId = $"OfflineGear_ID_{offlineId}" };
         range.SetCompID(eGearComponent.WeaponShellCasing, shellCasingId);
@@ -126,6 +127,7 @@ public static class GameHost
         item.OnGearSpawnComplete();
         PlayerBackpackManager.LocalBackpack.Slots[slot] = new BackpackItem { Instance = item, GearIDRange = range };
         Loadout[slot] = item;
+        return item;
     }
 
     /// <summary>A part with a renderer whose material uses the game's gear shader.</summary>
@@ -176,20 +178,22 @@ public static class GameHost
         bar.m_weaponsHeaderText = Text<TextMeshPro>("WeaponsHeader", bar.transform, "WEAPONS");
         ((RectTransform)bar.m_weaponsHeaderText.transform).anchoredPosition = new Vector2(0, 200);
 
-        var clothes = Ui("ClothesButton", bar.transform).AddComponent<CM_LobbyScrollItem>();
+        var clothes = Colored(Ui("ClothesButton", bar.transform).AddComponent<CM_LobbyScrollItem>());
+        clothes.gameObject.AddComponent<SpriteRenderer>();
         clothes.m_collider = clothes.gameObject.AddComponent<BoxCollider2D>();
         var content = Ui("ContentControl", clothes.transform).transform;
         ((RectTransform)content).sizeDelta = new Vector2(300, 60);
         foreach (var line in new[] { "StretchLineT", "StretchLineB", "StretchLineL", "StretchLineR", "Background" })
             Ui(line, content).AddComponent<SpriteRenderer>();
-        Text<TextMeshPro>("Label", content, "CLOTHES").gameObject.AddComponent<TMP_Localizer>();
+        TextDataBlock.AddBlock(new TextDataBlock { name = "Lobby.Clothes", persistentID = ClothesTextBlockId, Translations = { [Language.English] = "Clothes" } });
+        Text<TextMeshPro>("Label", content, "CLOTHES").gameObject.AddComponent<TMP_Localizer>().m_blockId = ClothesTextBlockId;
         clothes.Setup();
         bar.m_clothesButton = clothes;
 
         bar.m_popupHolder = Ui("PopupHolder", bar.transform).transform;
         bar.m_popupScrollWindow = Window("PopupWindow", bar.m_popupHolder);
         bar.m_popupItemHolder = bar.m_popupScrollWindow.m_contentHolder;
-        var card = Ui("CardPrefab").AddComponent<CM_LobbyScrollItem>();
+        var card = Colored(Ui("CardPrefab").AddComponent<CM_LobbyScrollItem>());
         card.m_nameText = Text<TextMeshPro>("Name", card.transform);
         card.m_subTitleText = Text<TextMeshPro>("SubTitle", card.transform);
         card.m_descText = Text<TextMeshPro>("Description", card.transform);
@@ -201,11 +205,14 @@ public static class GameHost
         SettingsPage = Ui("CM_PageSettings").AddComponent<CM_PageSettings>();
         SettingsPage.m_movingContentHolder = Ui("MovingContent", SettingsPage.transform).transform;
         SettingsPage.m_subMenuItemOffset = -100;
-        var navButton = Ui("SubMenuButton").AddComponent<CM_Item>();
+        var navButton = Colored(Ui("SubMenuButton").AddComponent<CM_Item>());
         Text<TextMeshPro>("Text", navButton.transform);
+        navButton.Setup();
         SettingsPage.m_subMenuButtonPrefab = navButton.gameObject;
         SettingsPage.m_scrollwindowPrefab = Window("ScrollWindow").gameObject;
         SettingsPage.m_popupWindow = Window("PopupWindow", SettingsPage.transform);
+        var gameplay = Window("GameplayWindow", SettingsPage.m_movingContentHolder);
+        SettingsPage.m_allSettingsWindows.Add(gameplay);
 
         var settingsItem = Ui("SettingsItem").AddComponent<CM_SettingsItem>();
         ((RectTransform)settingsItem.transform).sizeDelta = new Vector2(1000, 50);
@@ -225,5 +232,15 @@ public static class GameHost
         settingsItem.m_enumDropdownInputPrefab = dropdown;
         SettingsPage.m_settingsItemPrefab = settingsItem.gameObject;
         SettingsPage.Setup();
+        SettingsPage.ShowSettingsWindow(gameplay);
+    }
+
+    /// <summary>A menu item's resting and hover colours: white texts.</summary>
+    private static T Colored<T>(T item) where T : CM_Item
+    {
+        for (var i = 0; i < item.m_textColorOrg.Length; i++)
+            item.m_textColorOrg[i] = item.m_textColorOut[i] = item.m_textColorOver[i] = Color.white;
+        item.m_spriteColorOrg = item.m_spriteColorOut = item.m_spriteColorOver = Color.white;
+        return item;
     }
 }

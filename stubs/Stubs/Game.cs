@@ -345,7 +345,9 @@ namespace CellMenu
 
         public void Setup(Transform pageRoot) => PageRoot = pageRoot;
         public void SetSize(Vector2 size) => RectTrans.sizeDelta = size;
-        public void SetVisible(bool visible) => gameObject.SetActive(visible);
+        public bool IsVisible { get; private set; } = true;
+        /// <summary>Marks the window shown or hidden; the page's ShowSettingsWindow switches windows on and off.</summary>
+        public void SetVisible(bool visible) => IsVisible = visible;
         public void ResetHeaders() { Tabs.Clear(); SelectedHeaderKey = -1; }
         public void AddHeader(string text, int key, Action<int> onClick) => Tabs.Add((text, key, onClick));
         public void SelectHeader(int key) => SelectedHeaderKey = key;
@@ -405,7 +407,11 @@ namespace CellMenu
         /// <summary>Shows the window and hides the page's other settings windows.</summary>
         public void ShowSettingsWindow(CM_ScrollWindow window)
         {
-            foreach (var w in m_allSettingsWindows) w.SetVisible(w == window);
+            foreach (var w in m_allSettingsWindows)
+            {
+                w.gameObject.SetActive(w == window);
+                w.SetVisible(w == window);
+            }
             CurrentWindow = window;
         }
     }

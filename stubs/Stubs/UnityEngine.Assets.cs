@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine's value types and assets (UnityEngine, UnityEngine.Rendering): shaders with their
 // declared properties, materials, textures kept in managed memory, meshes, sprites, asset bundles; GL draws nothing.
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using StbImageSharp;
 using UnityEngine.Rendering;
@@ -315,17 +316,18 @@ namespace UnityEngine
 
     public class MeshFilter : Component
     {
-        private bool _instanced;
+        /// <summary>The filter that made each mesh copy; a copy of the filter makes its own.</summary>
+        private static readonly ConditionalWeakTable<Mesh, MeshFilter> Owners = new();
         public Mesh sharedMesh { get; set; }
         /// <summary>The filter's own copy of its mesh, made on first use.</summary>
         public Mesh mesh
         {
             get
             {
-                if (_instanced || sharedMesh == null) return sharedMesh;
-                _instanced = true;
+                if (sharedMesh == null || Owners.TryGetValue(sharedMesh, out var owner) && ReferenceEquals(owner, this)) return sharedMesh;
                 var copy = Instantiate(sharedMesh);
                 copy.name = sharedMesh.name + " Instance";
+                Owners.Add(copy, this);
                 return sharedMesh = copy;
             }
         }
@@ -333,17 +335,19 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
+        /// <summary>The renderer that made each material copy; a copy of the renderer makes its own.</summary>
+        private static readonly ConditionalWeakTable<Material, Renderer> Owners = new();
         public bool enabled { get; set; } = true;
-        private bool _instanced;
         public Material sharedMaterial { get; set; }
         /// <summary>The renderer's own copy of its material, made on first use, so the shared one stays as it is.</summary>
         public Material material
         {
             get
             {
-                if (_instanced || sharedMaterial == null) return sharedMaterial;
-                _instanced = true;
-                return sharedMaterial = new Material(sharedMaterial) { name = sharedMaterial.name + " (Instance)" };
+                if (sharedMaterial == null || Owners.TryGetValue(sharedMaterial, out var owner) && ReferenceEquals(owner, this)) return sharedMaterial;
+                var copy = new Material(sharedMaterial) { name = sharedMaterial.name + " (Instance)" };
+                Owners.Add(copy, this);
+                return sharedMaterial = copy;
             }
         }
     }

@@ -256,11 +256,12 @@ namespace UnityEngine
             Time.time += deltaTime;
             Time.frameCount++;
             lock (Input.Pressed) { Input.Down.UnionWith(Input.Pressed); Input.Pressed.Clear(); }
+            var running = Coroutines.ToList();
             foreach (var b in Behaviours.ToList().Where(b => !b.Destroyed && b.isActiveAndEnabled && Started.Add(b)))
                 Send(b, "Start");
             foreach (var b in Behaviours.ToList().Where(b => !b.Destroyed && b.isActiveAndEnabled && Started.Contains(b)))
                 Send(b, "Update");
-            foreach (var c in Coroutines.ToList().Where(c => !c.Done && Time.time >= c.WaitUntil))
+            foreach (var c in running.Where(c => !c.Done && Time.time >= c.WaitUntil))
                 Advance(c);
             Coroutines.RemoveAll(c => c.Done);
             Input.Down.Clear();
@@ -313,7 +314,8 @@ namespace UnityEngine
 
         internal static void ActiveChanged(GameObject root, bool active)
         {
-            foreach (var comp in Tree(root).Where(g => g.activeSelf).SelectMany(g => g.Components.ToList()))
+            bool Reached(GameObject g) => g == root || g.activeSelf && Reached(g.transform.parent.gameObject);
+            foreach (var comp in Tree(root).Where(Reached).SelectMany(g => g.Components.ToList()))
             {
                 if (comp.Destroyed) continue;
                 if (active && !Awoken.Contains(comp)) Wake(comp);
