@@ -1,5 +1,4 @@
 using System.Reflection;
-using System.Runtime.InteropServices;
 using CellMenu;
 using GameData;
 using Host;
@@ -128,30 +127,6 @@ public class MenuTests
         }
     }
 
-    [DllImport("libc")] private static extern int dup(int fd);
-    [DllImport("libc")] private static extern int dup2(int fd, int fd2);
-    [DllImport("libc")] private static extern int close(int fd);
-
-    /// <summary>Runs the action with the process's standard output going to a file, until the file holds the text.</summary>
-    private static string Stdout(Action action, string until)
-    {
-        var file = Path.Combine(World.Root, "stdout.txt");
-        using var stream = new FileStream(file, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
-        var saved = dup(1);
-        dup2((int)stream.SafeFileHandle.DangerousGetHandle(), 1);
-        try
-        {
-            action();
-            SpinWait.SpinUntil(() => File.ReadAllText(file).Contains(until), TimeSpan.FromSeconds(10));
-        }
-        finally
-        {
-            dup2(saved, 1);
-            close(saved);
-        }
-        return File.ReadAllText(file);
-    }
-
     [Fact]
     public void SettingsPageButtonsDoWhatTheySay()
     {
@@ -197,10 +172,14 @@ public class MenuTests
             Assert.Equal(Color.white, Worn(InventorySlot.GearMelee, "Hammer_Body"));
             Assert.Equal("Skins settings reloaded.", message.text);
 
-            var stubs = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(stubs, "stubs", "explorer.exe"))) stubs = Path.GetDirectoryName(stubs);
-            Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs") + ":" + path);
-            Assert.Contains($"explorer.exe: {World.SkinsFolder}\n", Stdout(() => Press(Item("Global Skins Folder")), "explorer.exe"));
+            var bin = Directory.CreateTempSubdirectory("explorer-").FullName;
+            var opened = Path.Combine(bin, "opened");
+            File.WriteAllText(Path.Combine(bin, "explorer.exe"), $"#!/bin/sh\necho \"$*\" > '{opened}'\n");
+            File.SetUnixFileMode(Path.Combine(bin, "explorer.exe"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            Press(Item("Global Skins Folder"));
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(opened) && File.ReadAllText(opened).Length > 0, TimeSpan.FromSeconds(10)));
+            Assert.Equal(World.SkinsFolder, File.ReadAllText(opened).Trim());
 
             Press(Item("Reload Skins"));
             Assert.True(SkinManager.InReload);
