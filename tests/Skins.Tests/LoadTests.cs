@@ -83,19 +83,22 @@ public class LoadTests
 
         var path = Path.Combine(World.Root, "BepInEx", "config", "Skins.cfg");
         var original = File.ReadAllText(path);
-        bool Wait(Func<bool> done) => SpinWait.SpinUntil(done, TimeSpan.FromSeconds(10));
+        // The watcher skips edits made while it pauses after a reload, so an edit is written again until it is seen.
+        bool Edit(string text, Func<bool> done) => Enumerable.Range(0, 5).Any(_ =>
+        {
+            File.WriteAllText(path, text);
+            return SpinWait.SpinUntil(done, TimeSpan.FromSeconds(3));
+        });
         try
         {
-            File.WriteAllText(path, original.Replace("Dev Options = ", "Dev Options = --NoMove  --nocompress"));
-            Assert.True(Wait(() => ConfigMgr.DevEnables(eDevOpts.NoMove) && ConfigMgr.DevEnables(eDevOpts.NoCompress)));
+            Assert.True(Edit(original.Replace("Dev Options = ", "Dev Options = --NoMove  --nocompress"),
+                () => ConfigMgr.DevEnables(eDevOpts.NoMove) && ConfigMgr.DevEnables(eDevOpts.NoCompress)));
             Assert.False(ConfigMgr.DevEnables(eDevOpts.LegacyLoad));
-            Thread.Sleep(1500);
         }
         finally
         {
-            File.WriteAllText(path, original);
+            Assert.True(Edit(original, () => !ConfigMgr.DevEnables(eDevOpts.NoMove) && !ConfigMgr.DevEnables(eDevOpts.NoCompress)));
         }
-        Assert.True(Wait(() => !ConfigMgr.DevEnables(eDevOpts.NoMove) && !ConfigMgr.DevEnables(eDevOpts.NoCompress)));
     }
 
     [Fact]

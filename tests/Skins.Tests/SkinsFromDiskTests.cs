@@ -27,13 +27,25 @@ public class SkinsFromDiskTests
         return World.Log[from..];
     }
 
-    /// <summary>Sets a Skins.cfg entry through ConfigMgr's private field; returns the value it had.</summary>
-    private static T Cfg<T>(string field, T value)
+    private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+
+    /// <summary>Sets a Skins.cfg entry in memory only (the file and its watcher stay still); returns the value it had.</summary>
+    private static T Cfg<T>(string entry, T value)
     {
-        var entry = (ConfigEntryExtended<T>)typeof(ConfigMgr).GetField(field, BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null);
-        var old = entry.Value;
-        entry.Value = value;
-        ConfigMgr.Process();
+        var conf = typeof(ConfigMgr).GetField(entry, Private)!.GetValue(null)!;
+        var e = conf.GetType().GetField("_entry", Private)!.GetValue(conf)!;
+        var field = e.GetType().GetField("_value", Private)!;
+        var old = (T)field.GetValue(e);
+        field.SetValue(e, value);
+        return old;
+    }
+
+    /// <summary>Sets the dev options ConfigMgr parsed from Skins.cfg, in memory only; returns those it had.</summary>
+    private static eDevOpts Dev(eDevOpts opts)
+    {
+        var field = typeof(ConfigMgr).GetField("_devOptsVal", Private)!;
+        var old = (eDevOpts)field.GetValue(null)!;
+        field.SetValue(null, opts);
         return old;
     }
 
@@ -99,11 +111,11 @@ public class SkinsFromDiskTests
         Assert.True(Directory.Exists(Skins("t5.profile")) && !Directory.Exists(Profile("T5 Profile")));
         Assert.True(SkinManager.TryGetGroup("t5.profile", out _));
 
-        var dev = Cfg("DevOptsConf", "--NoNormalize --NoMove");
+        var dev = Dev(eDevOpts.NoNormalize | eDevOpts.NoMove);
         World.Group(Skins("T5 Kept"), "t5.kept");
         World.Group(Profile("T5 Stays"), "t5.stays");
         Reload();
-        Cfg("DevOptsConf", dev);
+        Dev(dev);
 
         Assert.True(Directory.Exists(Skins("T5 Kept")) && Directory.Exists(Profile("T5 Stays")));
         Assert.True(SkinManager.TryGetGroup("t5.stays", out _));
@@ -217,33 +229,29 @@ public class SkinsFromDiskTests
     [Fact]
     public void TexturesBecomeDxt1Dxt5OrRgba32WithMipsOnlyForPowersOfTwo()
     {
-        PreparedTexture Prepare(int w, int h, byte alpha, bool mips, bool compress = true)
+        (TextureFormat, bool, int) Prepare(int w, int h, byte alpha, bool mips, bool compress = true)
         {
             var file = Path.Combine(World.Root, "t5prep.png");
             World.Png(file, w, h, 9, 9, 9, alpha);
-            return TexturePipeline.Prepare(File.ReadAllBytes(file), new TextureOptions(false, mips), compress);
+            var prepared = TexturePipeline.Prepare(File.ReadAllBytes(file), new TextureOptions(false, mips), compress);
+            return (prepared.Format, prepared.MipChain, prepared.Data.Length);
         }
-        var opaque = Prepare(8, 8, 255, true);
-        Assert.Equal((TextureFormat.DXT1, true, 32 + 8 + 8 + 8), (opaque.Format, opaque.MipChain, opaque.Data.Length));
-        var alpha = Prepare(8, 8, 100, false);
-        Assert.Equal((TextureFormat.DXT5, false, 64), (alpha.Format, alpha.MipChain, alpha.Data.Length));
-        var notPowerOfTwo = Prepare(12, 4, 255, true);
-        Assert.Equal((TextureFormat.DXT1, false), (notPowerOfTwo.Format, notPowerOfTwo.MipChain));
-        var odd = Prepare(6, 6, 255, true);
-        Assert.Equal((TextureFormat.RGBA32, false, 6 * 6 * 4), (odd.Format, odd.MipChain, odd.Data.Length));
-        var raw = Prepare(8, 8, 255, true, compress: false);
-        Assert.Equal((TextureFormat.RGBA32, true, (64 + 16 + 4 + 1) * 4), (raw.Format, raw.MipChain, raw.Data.Length));
+        Assert.Equal((TextureFormat.DXT1, true, 32 + 8 + 8 + 8), Prepare(8, 8, 255, true));
+        Assert.Equal((TextureFormat.DXT5, false, 64), Prepare(8, 8, 100, false));
+        Assert.Equal((TextureFormat.DXT1, false, 3 * 8), Prepare(12, 4, 255, true));
+        Assert.Equal((TextureFormat.RGBA32, false, 6 * 6 * 4), Prepare(6, 6, 255, true));
+        Assert.Equal((TextureFormat.RGBA32, true, (64 + 16 + 4 + 1) * 4), Prepare(8, 8, 255, true, compress: false));
 
         // --LegacyLoad decodes and compresses on the main thread, through LoadImage and Compress.
         World.Png(Path.Combine(World.Root, "T5Legacy.png"), 8, 8, 1, 2, 3, 100);
         var owner = new object();
-        foreach (var (opts, format) in new[] { ("--LegacyLoad", TextureFormat.DXT5), ("--LegacyLoad --NoCompress", TextureFormat.RGBA32) })
+        foreach (var (opts, format) in new[] { (eDevOpts.LegacyLoad, TextureFormat.DXT5), (eDevOpts.LegacyLoad | eDevOpts.NoCompress, TextureFormat.RGBA32) })
         {
-            var dev = Cfg("DevOptsConf", opts);
+            var dev = Dev(opts);
             var prop = new Texture2DProperty { Source = "T5Legacy.png", Options = TextureOptions.AlbedoNoMips };
             prop.Initialize(World.Root, "_MainTex");
             prop.Acquire(owner);
-            Cfg("DevOptsConf", dev);
+            Dev(dev);
             Assert.True(TextureLibrary.TryGetCached(TextureLibrary.CacheKey(Path.Combine(World.Root, "T5Legacy.png"), TextureOptions.AlbedoNoMips), out var tex));
             Assert.Equal(format, tex.format);
             prop.Release(owner);

@@ -18,6 +18,7 @@ public static class World
     public static string SkinsFolder => Path.Combine(DataFolder, "skins");
     public static string ProfileSkinsFolder => Path.Combine(Root, "BepInEx", "Assets", "Skins");
     private static readonly StringBuilder LogText = new();
+    private static readonly object StartLock = new();
     private static bool _started;
 
     public static string Log { get { lock (LogText) return LogText.ToString(); } }
@@ -25,7 +26,7 @@ public static class World
     /// <summary>Starts the game once; <paramref name="beforeStart"/> lays out files of the first start only.</summary>
     public static void Start(Action beforeStart = null)
     {
-        lock (LogText)
+        lock (StartLock)
         {
             if (_started) return;
             _started = true;
