@@ -1,4 +1,3 @@
-using System.Reflection;
 using GameData;
 using Gear;
 using Host;
@@ -42,16 +41,11 @@ public class GearTests : IDisposable
 
     private static Dictionary<uint, string> Choices => PersistentConfig<UserConfig>.Instance!.CurrentSkinConfig.OfflineGear;
 
-    /// <summary>Sets a Skins.cfg entry in memory only (the file and its watcher stay still), restored on dispose.</summary>
+    /// <summary>Sets a Skins.cfg entry in memory only, restored on dispose.</summary>
     private void Set<T>(string entry, T value)
     {
-        const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-        var conf = typeof(ConfigMgr).GetField(entry, flags)!.GetValue(null)!;
-        var e = conf.GetType().GetField("_entry", flags)!.GetValue(conf)!;
-        var field = e.GetType().GetField("_value", flags)!;
-        var old = field.GetValue(e);
-        _restore.Add(() => field.SetValue(e, old));
-        field.SetValue(e, value);
+        var old = World.Setting(entry, value);
+        _restore.Add(() => World.Setting(entry, old));
     }
 
     /// <summary>A skin group for the gear id with its target files, an 8x8 red albedo.png and gun.bundle.</summary>

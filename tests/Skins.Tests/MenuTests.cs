@@ -1,4 +1,3 @@
-using System.Reflection;
 using CellMenu;
 using GameData;
 using Host;
@@ -197,15 +196,6 @@ public class MenuTests
         }
     }
 
-    /// <summary>Sets Skins.cfg's "Enable Hot Reload Key" in memory only, so the file and its watcher stay still.</summary>
-    private static void HotReloadKey(bool on)
-    {
-        const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-        var conf = typeof(ConfigMgr).GetField("EnableHotReloadKeyConf", flags)!.GetValue(null)!;
-        var entry = conf.GetType().GetField("_entry", flags)!.GetValue(conf)!;
-        entry.GetType().GetField("_value", flags)!.SetValue(entry, on);
-    }
-
     [Fact]
     public void HotReloadKeyShowsItsProgressAndPicksUpAChangedSkin()
     {
@@ -224,7 +214,7 @@ public class MenuTests
             World.Frames(2);
             Assert.False(SkinManager.InReload);
 
-            HotReloadKey(true);
+            World.Setting("EnableHotReloadKeyConf", true);
             Engine.PressKey(KeyCode.F7);
             World.Frames();
             Assert.True(SkinManager.InReload);
@@ -244,7 +234,7 @@ public class MenuTests
         }
         finally
         {
-            HotReloadKey(false);
+            World.Setting("EnableHotReloadKeyConf", false);
             CleanUp("menu.hot");
         }
     }

@@ -29,17 +29,6 @@ public class SkinsFromDiskTests
 
     private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
 
-    /// <summary>Sets a Skins.cfg entry in memory only (the file and its watcher stay still); returns the value it had.</summary>
-    private static T Cfg<T>(string entry, T value)
-    {
-        var conf = typeof(ConfigMgr).GetField(entry, Private)!.GetValue(null)!;
-        var e = conf.GetType().GetField("_entry", Private)!.GetValue(conf)!;
-        var field = e.GetType().GetField("_value", Private)!;
-        var old = (T)field.GetValue(e);
-        field.SetValue(e, value);
-        return old;
-    }
-
     /// <summary>Sets the dev options ConfigMgr parsed from Skins.cfg, in memory only; returns those it had.</summary>
     private static eDevOpts Dev(eDevOpts opts)
     {
@@ -152,9 +141,9 @@ public class SkinsFromDiskTests
         Directory.CreateDirectory(Path.Combine(dir, "Tex"));
         World.Png(Path.Combine(dir, "Tex", "Albedo_T5.png"), 16, 16, 200, 0, 0);
 
-        var mode = Cfg("SkinLoadModeConf", eSkinLoadMode.Eager);
+        var mode = World.Setting("SkinLoadModeConf", eSkinLoadMode.Eager);
         var log = LogOf(Reload);
-        Cfg("SkinLoadModeConf", mode);
+        World.Setting("SkinLoadModeConf", mode);
 
         var key = TextureLibrary.CacheKey(Path.Combine(dir, "Tex", "Albedo_T5.png"), TextureOptions.Albedo);
         Assert.True(TextureLibrary.TryGetCached(key, out var tex));
@@ -307,10 +296,10 @@ public class SkinsFromDiskTests
         bool Swept(eSkinLoadMode load, eSkinUnloadMode unload)
         {
             TextureLibrary.Load(file);
-            var (oldLoad, oldUnload) = (Cfg("SkinLoadModeConf", load), Cfg("SkinUnloadModeConf", unload));
+            var (oldLoad, oldUnload) = (World.Setting("SkinLoadModeConf", load), World.Setting("SkinUnloadModeConf", unload));
             SkinManager.SweepIdle();
-            Cfg("SkinLoadModeConf", oldLoad);
-            Cfg("SkinUnloadModeConf", oldUnload);
+            World.Setting("SkinLoadModeConf", oldLoad);
+            World.Setting("SkinUnloadModeConf", oldUnload);
             return !TextureLibrary.TryGetCached(key, out _);
         }
 

@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Reflection;
 using System.Text;
 using Host;
 
@@ -43,6 +44,18 @@ public static class World
     public static void Frames(int count = 1)
     {
         for (var i = 0; i < count; i++) GameHost.Frame();
+    }
+
+    /// <summary>Sets a Skins.cfg entry of ConfigMgr in memory only (the file and its watcher stay still); returns the value it had.</summary>
+    public static T Setting<T>(string entry, T value)
+    {
+        const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+        var conf = typeof(Config.ConfigMgr).GetField(entry, flags)!.GetValue(null)!;
+        var e = conf.GetType().GetField("_entry", flags)!.GetValue(conf)!;
+        var field = e.GetType().GetField("_value", flags)!;
+        var old = (T)field.GetValue(e);
+        field.SetValue(e, value);
+        return old;
     }
 
     /// <summary>Writes a skin group folder: its manifest and target files (name to JSON).</summary>
