@@ -11,37 +11,27 @@ namespace Skins.Utils;
 /// </summary>
 public static class LocaleUtils
 {
-    private static readonly Dictionary<Language, string> LanguageToLocaleKey = new()
+    private static readonly (Language Language, string Key, string DisplayName)[] Locales =
     {
-        [Language.English] = "en",
-        [Language.French] = "fr",
-        [Language.Italian] = "it",
-        [Language.German] = "de",
-        [Language.Spanish] = "es",
-        [Language.Russian] = "ru",
-        [Language.BrazilianPortuguese] = "pt-BR",
-        [Language.Polish] = "pl",
-        [Language.Japanese] = "ja",
-        [Language.Korean] = "ko",
-        [Language.ChineseTraditional] = "zh-TW",
-        [Language.ChineseSimplified] = "zh-CN",
+        (Language.English, "en", "English"),
+        (Language.French, "fr", "Français"),
+        (Language.Italian, "it", "Italiano"),
+        (Language.German, "de", "Deutsch"),
+        (Language.Spanish, "es", "Español"),
+        (Language.Russian, "ru", "Русский"),
+        (Language.BrazilianPortuguese, "pt-BR", "Português (Brasil)"),
+        (Language.Polish, "pl", "Polski"),
+        (Language.Japanese, "ja", "日本語"),
+        (Language.Korean, "ko", "한국어"),
+        (Language.ChineseTraditional, "zh-TW", "繁體中文"),
+        (Language.ChineseSimplified, "zh-CN", "简体中文"),
     };
 
-    public static readonly Dictionary<string, string> LocaleKeyToDisplayName = new()
-    {
-        ["en"] = "English",
-        ["fr"] = "Français",
-        ["it"] = "Italiano",
-        ["de"] = "Deutsch",
-        ["es"] = "Español",
-        ["ru"] = "Русский",
-        ["pt-BR"] = "Português (Brasil)",
-        ["pl"] = "Polski",
-        ["ja"] = "日本語",
-        ["ko"] = "한국어",
-        ["zh-TW"] = "繁體中文",
-        ["zh-CN"] = "简体中文",
-    };
+    private static readonly Dictionary<Language, string> LanguageToLocaleKey =
+        Locales.ToDictionary(l => l.Language, l => l.Key);
+
+    public static readonly Dictionary<string, string> LocaleKeyToDisplayName =
+        Locales.ToDictionary(l => l.Key, l => l.DisplayName);
 
     public static string LocaleKeyFromEnum(Language language) =>
         LanguageToLocaleKey.GetValueOrDefault(language, Loc.FallbackLocale);
