@@ -45,7 +45,7 @@ namespace Skins.UI
         {
             global::Localization.Text.UpdateAllTexts();
             
-            Texture2D tex = TextureLibrary.Load(Path.Combine(ModData.PluginFolder, "icon.png"));
+            Texture2D tex = TextureLibrary.Load(Path.Combine(ModData.PluginFolder, "icon.png"), managed: false);
             if (tex != null)
                 _pluginIcon = tex.SpriteFromTexture2D();
         }

@@ -66,7 +66,14 @@ public static class GameHost
         };
         new Shader("Cell/Player/CustomGearShader", gearProps);
         new Shader("Cell/Player/GearShader", gearProps);
-        new Shader("GTFO/Standard", ("_MainTex", ShaderPropertyType.Texture), ("_Color", ShaderPropertyType.Color));
+        new Shader("Cell/Player/Display_GearShader", gearProps);
+        foreach (var name in new[]
+        {
+            "GTFO/Standard", "Unlit/HolographicSight_3Layers", "Unlit/HolographicSight_Thermal", "GTFO/BlendHS", "GTFO/MeshDecal",
+            "FX/FX_ParticleAdditive", "Cell/Player/Display_Hologram", "GTFO/Glass", "GTFO/Glass_DoubleSided", "GTFO/RefractiveGlass",
+            "GTFO/RefractiveGlass_V2", "GTFO/TankGlass", "GTFO/Persistence/Clothing", "GTFO/FleshBulb", "GTFO/CMS_WorldProp",
+        })
+            new Shader(name, ("_MainTex", ShaderPropertyType.Texture), ("_Color", ShaderPropertyType.Color));
 
         Localization.Text.TextLocalizationService = new TextLocalizationService();
         TextDataBlock.AddBlock(new TextDataBlock { name = "Game.Lobby.Title", persistentID = TakenTextBlockId, Translations = { [Language.English] = "Lobby" } });

@@ -272,8 +272,13 @@ namespace UnityEngine
             height = image.Height;
             format = TextureFormat.RGBA32;
             _pixels = new Color32[width * height];
+            // Row 0 is the picture's bottom row, as in Unity; StbImage gives it first only while its flip flag is set.
+            var bottomFirst = StbImage.stbi__vertically_flip_on_load_global != 0;
             for (var i = 0; i < _pixels.Length; i++)
-                _pixels[i] = new Color32(image.Data[i * 4], image.Data[i * 4 + 1], image.Data[i * 4 + 2], image.Data[i * 4 + 3]);
+            {
+                var j = bottomFirst ? i : (height - 1 - i / width) * width + i % width;
+                _pixels[i] = new Color32(image.Data[j * 4], image.Data[j * 4 + 1], image.Data[j * 4 + 2], image.Data[j * 4 + 3]);
+            }
         }
 
         private Color32[] Pixels() => _readable ? _pixels : throw new UnityException($"Texture '{name}' is not readable.");

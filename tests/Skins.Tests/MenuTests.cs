@@ -127,6 +127,23 @@ public class MenuTests
     }
 
     [Fact]
+    public void CardsIconOutlivesTheIdleSweep()
+    {
+        World.Start();
+        var unload = World.Setting("SkinUnloadModeConf", eSkinUnloadMode.Immediate);
+        try
+        {
+            World.Frames(80);
+            Press(SkinsButton);
+            Assert.True(Cards[0].m_icon.sprite.texture);
+        }
+        finally
+        {
+            World.Setting("SkinUnloadModeConf", unload);
+        }
+    }
+
+    [Fact]
     public void SettingsPageButtonsDoWhatTheySay()
     {
         World.Start();
