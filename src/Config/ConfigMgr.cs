@@ -89,7 +89,16 @@ namespace Skins.Config
                 // Waits for the editor to finish writing before the file is read.
                 await Task.Delay(500);
                 Logger.Debug($"Reloading config...");
-                Conf.Reload();
+                try
+                {
+                    Conf.Reload();
+                }
+                catch (Exception e)
+                {
+                    // A file still locked by the editor keeps the last settings; the next edit
+                    // tries again, as the watcher is turned back on below.
+                    Logger.Error($"Reloading config failed: {e.Message}");
+                }
                 await Task.Delay(250);
                 // Dev options are parsed again after a reload, so edits to that string apply while
                 // the game runs.
@@ -126,8 +135,9 @@ namespace Skins.Config
         public static void Process()
         {
             Logger.Info($"debug={Debug}");
-            // Clears the flags first, so a flag removed from the file is turned off on reload.
-            _devOptsVal = eDevOpts.None;
+            // Builds the flags from none, so a flag removed from the file is turned off on reload,
+            // and sets them in one step, so readers never see them cleared halfway.
+            var devOpts = eDevOpts.None;
             // Repeated spaces give no empty tokens, so "--NoMove  --NoCompress" sets two flags. A
             // repeated flag is harmless because the flags are OR-ed together.
             var strs = DevOptsConf.Value.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -135,9 +145,10 @@ namespace Skins.Config
             {
                 if (DevOptsStr2Enum.TryGetValue(str.Trim().ToLower(), out var opt))
                 {
-                    _devOptsVal |= opt;
+                    devOpts |= opt;
                 }
             }
+            _devOptsVal = devOpts;
 
             Processed = true;
         }

@@ -29,9 +29,9 @@ public class CacheMapping<T> where T : Component
         if (autoManageLifecycle)
         {
             // The hook sits on the item, not the key object, so the entry goes with the item's
-            // lifetime.
+            // lifetime, while the entry still holds that item.
             var hook = item.gameObject.AddComponent<LifecycleHook>();
-            hook.OnDestroyed += () => { Remove(instanceID); };
+            hook.OnDestroyed += () => { if (Get(instanceID) == item) Remove(instanceID); };
         }
         
         // With updateExisting the new item replaces a cached one. Otherwise a duplicate id keeps the

@@ -18,15 +18,15 @@ public class DumpUtils
 
         // Records each texture slot's current texture name, null where empty, to tell material
         // variants apart.
-        foreach (var prop in renderer.material.GetTexturePropertyNames())
+        foreach (var prop in renderer.sharedMaterial.GetTexturePropertyNames())
         {
-            var tex = renderer.material.GetTexture(prop);
+            var tex = renderer.sharedMaterial.GetTexture(prop);
             textureVariant[prop] = tex?.name;
         }
 
-        var matCleanName = renderer.material.name.GetCleanName();
+        var matCleanName = renderer.sharedMaterial.name.GetCleanName();
         // Gear with no id is recorded as 0, which RecordMaterial treats as look up by name.
-        GearDump.RecordMaterial(matCleanName, renderer.material.shader.name, textureVariant, gearName, gearId ?? 0, ModData.RundownName);
+        GearDump.RecordMaterial(matCleanName, renderer.sharedMaterial.shader.name, textureVariant, gearName, gearId ?? 0, ModData.RundownName);
         
         var meshFilter = renderer.GetComponent<MeshFilter>();
         if (meshFilter != null && meshFilter.sharedMesh != null)

@@ -91,23 +91,23 @@ public class GearPatches
                 // --- Mesh Renderer
                 var meshFilter = meshRenderer.GetComponent<MeshFilter>();
 
-                // Text renderers are skipped only while dumping; they are still recorded below.
+                // Text renderers are left out of the dump, as they are of the record.
                 if (meshRenderer.gameObject.GetComponent<TMP_Text>() != null)
                 {
                     continue; // Font
                 }
                 dump += $"        [MeshRenderer] '{meshRenderer.name}' ({meshRenderer.GetInstanceID()})\n" +
-                        $"            [Material] '{NameUtils.GetCleanName(meshRenderer.material.name)}' ({meshRenderer.material.GetInstanceID()})\n" +
-                        $"            [Shader] '{meshRenderer.material.shader.name}' ({meshRenderer.material.shader.GetInstanceID()})\n";
-                foreach (var texName in meshRenderer.material.GetTexturePropertyNames())
+                        $"            [Material] '{NameUtils.GetCleanName(meshRenderer.sharedMaterial.name)}' ({meshRenderer.sharedMaterial.GetInstanceID()})\n" +
+                        $"            [Shader] '{meshRenderer.sharedMaterial.shader.name}' ({meshRenderer.sharedMaterial.shader.GetInstanceID()})\n";
+                foreach (var texName in meshRenderer.sharedMaterial.GetTexturePropertyNames())
                 {
-                    var tex = meshRenderer.material.GetTexture(texName);
+                    var tex = meshRenderer.sharedMaterial.GetTexture(texName);
                     dump += $"            [Texture] {texName}: {(tex == null ? "null" : $"'{tex.name}' ({tex.GetInstanceID()})")}\n";
                 }
 
                 // --- Mesh Filter
                 dump += $"        [MeshFilter] '{meshFilter.name}' ({meshFilter.GetInstanceID()})\n" +
-                        $"            [Mesh] '{meshFilter.mesh.name}' ({meshFilter.mesh.GetInstanceID()})\n";
+                        $"            [Mesh] '{meshFilter.sharedMesh.name}' ({meshFilter.sharedMesh.GetInstanceID()})\n";
             }
 
             // --- Materials/Meshes record

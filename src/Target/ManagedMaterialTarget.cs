@@ -59,6 +59,7 @@ namespace Skins.Target
             _prefetchedMaterialTargets.Clear();
             _prefetchedMeshTargets.Clear();
             _originalMatSnapshot?.Release();
+            if (_material != null) Destroy(_material);
             Logger.Debug($"[{nameof(ManagedMaterialTarget)}] DESTROY: '{gameObject.name}' ({gameObject.GetInstanceID()})");
         }
 

@@ -161,8 +161,8 @@ public class ShellSkinning
     /// <summary>SetupPools rebuilds m_shellPools from scratch each time, so we grow the array and reseed the free list after it.</summary>
     private static void SetupCustomPools(WeaponShellManager wsm)
     {
-        // SetupPools replaced every pool, so all old owners, mappings and LRU entries go stale;
-        // releasing them here drops their mesh holds.
+        // SetupPools replaced every pool, so all old owners, mappings, LRU entries and kept pools go
+        // stale; releasing them here drops their mesh holds.
         for (int i = 0; i < _poolOwners.Length; i++)
         {
             if (_poolOwners[i] is { } owner)
@@ -175,6 +175,7 @@ public class ShellSkinning
         ShellPool2Gear.Clear();
         Gear2ShellType.Clear();
         _poolIdxsInUse.Clear();
+        GoPool.Clear();
 
         // The base is read before the array is grown, so it equals vanilla's pool count.
         _customPoolBaseIdx = wsm.m_shellPools.Length;

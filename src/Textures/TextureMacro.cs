@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.RegularExpressions;
 using UnityEngine;
 
@@ -27,7 +28,7 @@ public static class TextureMacro
     private const int DefaultSize = 4;
 
     private static readonly Regex MacroRe = new(
-        @"@(\w+)(?:\(([^)]*)\))?(?:\[(\d+),\s*(\d+)\])?",
+        @"^@(\w+)(?:\(([^)]*)\))?(?:\[(\d+),\s*(\d+)\])?$",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     public static IReadOnlyList<ITextureMacroImpl> Registry { get; } = new List<ITextureMacroImpl>
@@ -162,7 +163,7 @@ public static class TextureMacro
         {
             // Input is on the 0-255 scale and a missing or unparsable value gives mid grey: 128
             // becomes about 0.502.
-            var v = args.Length > 0 && float.TryParse(args[0], out var iv) ? iv / 255f : 0.5f;
+            var v = args.Length > 0 && float.TryParse(args[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var iv) ? iv / 255f : 0.5f;
             return Solid(new Color(v, v, v, 1f), size.x, size.y, opts);
         }
     }
@@ -216,8 +217,8 @@ public static class TextureMacro
         public Texture2D Evaluate(string[] args, Vector2Int size, TextureOptions opts)
         {
             // Values go in unscaled, 0-1; missing ones default to 0.
-            float r = args.Length > 0 && float.TryParse(args[0], out var fr) ? fr : 0f;
-            float gv = args.Length > 1 && float.TryParse(args[1], out var fg) ? fg : 0f;
+            float r = args.Length > 0 && float.TryParse(args[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var fr) ? fr : 0f;
+            float gv = args.Length > 1 && float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var fg) ? fg : 0f;
             return Solid(new Color(r, gv, 0f, 1f), size.x, size.y, opts);
         }
     }
@@ -327,25 +328,25 @@ public static class TextureMacro
     /// that fails to parse becomes 0, or alpha becomes 1.
     /// </summary>
     internal static Color ParseColor01(string[] args, int offset = 0) => new(
-        float.TryParse(args[offset], out var r) ? r : 0f,
-        float.TryParse(args[offset + 1], out var g) ? g : 0f,
-        float.TryParse(args[offset + 2], out var b) ? b : 0f,
-        float.TryParse(args[offset + 3], out var a) ? a : 1f);
+        float.TryParse(args[offset], NumberStyles.Float, CultureInfo.InvariantCulture, out var r) ? r : 0f,
+        float.TryParse(args[offset + 1], NumberStyles.Float, CultureInfo.InvariantCulture, out var g) ? g : 0f,
+        float.TryParse(args[offset + 2], NumberStyles.Float, CultureInfo.InvariantCulture, out var b) ? b : 0f,
+        float.TryParse(args[offset + 3], NumberStyles.Float, CultureInfo.InvariantCulture, out var a) ? a : 1f);
 
     internal static Color ParseColor255(string[] args, int offset = 0) => new(
-        float.TryParse(args[offset], out var r) ? r / 255f : 0f,
-        float.TryParse(args[offset + 1], out var g) ? g / 255f : 0f,
-        float.TryParse(args[offset + 2], out var b) ? b / 255f : 0f,
-        float.TryParse(args[offset + 3], out var a) ? a / 255f : 1f);
+        float.TryParse(args[offset], NumberStyles.Float, CultureInfo.InvariantCulture, out var r) ? r / 255f : 0f,
+        float.TryParse(args[offset + 1], NumberStyles.Float, CultureInfo.InvariantCulture, out var g) ? g / 255f : 0f,
+        float.TryParse(args[offset + 2], NumberStyles.Float, CultureInfo.InvariantCulture, out var b) ? b / 255f : 0f,
+        float.TryParse(args[offset + 3], NumberStyles.Float, CultureInfo.InvariantCulture, out var a) ? a / 255f : 1f);
 
     internal static Color HslToColor(string[] args)
     {
         // Converts to 0-1: H 180, S 100, L 50 gives h 0.5, s 1, l 0.5, which is cyan. An optional
         // fourth argument sets alpha on a 0-1 scale.
-        float h = float.TryParse(args[0], out var hv) ? hv / 360f : 0f;
-        float s = float.TryParse(args[1], out var sv) ? sv / 100f : 0f;
-        float l = float.TryParse(args[2], out var lv) ? lv / 100f : 0f;
-        float alpha = args.Length >= 4 && float.TryParse(args[3], out var av) ? av : 1f;
+        float h = float.TryParse(args[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var hv) ? hv / 360f : 0f;
+        float s = float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var sv) ? sv / 100f : 0f;
+        float l = float.TryParse(args[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var lv) ? lv / 100f : 0f;
+        float alpha = args.Length >= 4 && float.TryParse(args[3], NumberStyles.Float, CultureInfo.InvariantCulture, out var av) ? av : 1f;
         // With zero saturation every channel equals lightness, so the hue does not matter.
         if (s == 0f) return new Color(l, l, l, alpha);
         float q = l < 0.5f ? l * (1f + s) : l + s - l * s;

@@ -149,17 +149,17 @@ namespace Skins.Textures
 
         /// <summary>
         /// Compresses one mip level to DXT1 (no alpha) or DXT5 (alpha) in high-quality mode.
-        /// A level smaller than one 4x4 block is padded by edge replication first.
+        /// A level with a side under 4 is padded by edge replication first.
         /// </summary>
         private static byte[] EncodeBlockLevel(byte[] pixels, int width, int height, bool hasAlpha)
         {
-            // Mip levels below 4x4 (2x2, 1x1, or 4x1 in a non-square chain) still take one full
-            // block, which matches the block size Unity expects for the smallest mips.
+            // Sides below 4 (2x2, 1x1, or 8x2 in a non-square chain) are padded up to 4, which
+            // matches the block count Unity expects for the smallest mips.
             if (width < 4 || height < 4)
             {
                 pixels = PadToBlock(pixels, width, height);
-                width = 4;
-                height = 4;
+                width = Math.Max(width, 4);
+                height = Math.Max(height, 4);
             }
 
             byte[] data = StbDxt.CompressDxt(width, height, pixels, hasAlpha, CompressionMode.HighQuality);
@@ -175,19 +175,20 @@ namespace Skins.Textures
             return data;
         }
 
-        /// <summary>Edge-replicates a texture into a 4x4 RGBA block (64 bytes).</summary>
+        /// <summary>Edge-replicates a texture out to at least 4 RGBA pixels on each side.</summary>
         private static byte[] PadToBlock(byte[] pixels, int width, int height)
         {
-            var padded = new byte[16 * 4];
-            for (int y = 0; y < 4; y++)
+            int paddedWidth = Math.Max(width, 4), paddedHeight = Math.Max(height, 4);
+            var padded = new byte[paddedWidth * paddedHeight * 4];
+            for (int y = 0; y < paddedHeight; y++)
             {
                 // Clamping repeats the last row and column, so the padding holds no new colours
                 // and does not shift the block's endpoints.
                 int sourceY = Math.Min(y, height - 1);
-                for (int x = 0; x < 4; x++)
+                for (int x = 0; x < paddedWidth; x++)
                 {
                     int sourceX = Math.Min(x, width - 1);
-                    Buffer.BlockCopy(pixels, (sourceY * width + sourceX) * 4, padded, (y * 4 + x) * 4, 4);
+                    Buffer.BlockCopy(pixels, (sourceY * width + sourceX) * 4, padded, (y * paddedWidth + x) * 4, 4);
                 }
             }
             return padded;

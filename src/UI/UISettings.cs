@@ -32,6 +32,7 @@ public class UISettings
     private static CM_PageSettings? _pageInstance;
     private static CM_ScrollWindow? _settingsWindow;
     private static CM_ScrollWindow? _popupWindow;
+    private static readonly List<GameObject> _popupItems = new();
     private static GameObject? _settingsItemPrefab;
 
     public static TextHandle? ThMessageBox { get; private set; }
@@ -689,6 +690,11 @@ public class UISettings
         if (_popupWindow == null)
             return;
 
+        // The last opening's items are destroyed, so only this opening's options stay.
+        foreach (var oldItem in _popupItems)
+            UnityEngine.Object.Destroy(oldItem);
+        _popupItems.Clear();
+
         Lst popupContentItems = new();
         var currentVal = getter();
         // A new set of popup items is built every time the popup opens.
@@ -696,6 +702,7 @@ public class UISettings
         {
             var itemGo = UnityEngine.Object.Instantiate(
                 popupItemPrefab, _popupWindow.transform);
+            _popupItems.Add(itemGo);
             var popupItem = itemGo.GetComponent<CM_Item>();
             if (popupItem == null)
                 continue;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO.Compression;
 using System.Reflection;
 using Skins.Config;
@@ -135,23 +136,27 @@ public class SkinsFromDiskTests
     public void EagerLoadPutsTexturesThroughTheManagedPipeline()
     {
         var dir = World.Group(Skins("t5.tex"), "t5.tex", "[]",
-            ("a.mattarget.json", """{"material_name": "T5_Tex", "properties": {"_MainTex": {"type": "Texture2D", "data": {"src": "Tex/Albedo_T5.png", "options": "Albedo"}}}}"""),
-            ("a.meshtarget.json", """{"mesh_name": "T5_Mesh", "type": "AssetBundle", "path": "Meshes/T5.bundle", "asset_path": "Assets/T5.fbx"}"""));
+            ("a.mattarget.json", """{"material_name": "T5_Tex", "properties": {"_MainTex": {"type": "Texture2D", "data": {"src": "Tex/Albedo@T5.png", "options": "Albedo"}}}}"""),
+            ("a.meshtarget.json", """{"mesh_name": "T5_Mesh", "type": "AssetBundle", "path": "Meshes/T5.bundle", "asset_path": "Assets/T5.fbx"}"""),
+            ("b.meshtarget.json", """{"mesh_name": "T5_Mesh2", "type": "AssetBundle", "path": "Meshes/T5b.bundle", "asset_path": "Assets/T5.fbx"}"""));
         Write(Path.Combine(dir, "Meshes"), "T5.bundle", "Assets/T5.fbx=T5Mesh");
+        Write(Path.Combine(dir, "Meshes"), "T5b.bundle", "Assets/T5.fbx=T5Mesh2");
         Directory.CreateDirectory(Path.Combine(dir, "Tex"));
-        World.Png(Path.Combine(dir, "Tex", "Albedo_T5.png"), 16, 16, 200, 0, 0);
+        World.Png(Path.Combine(dir, "Tex", "Albedo@T5.png"), 16, 16, 200, 0, 0);
 
         var mode = World.Setting("SkinLoadModeConf", eSkinLoadMode.Eager);
         var log = LogOf(Reload);
         World.Setting("SkinLoadModeConf", mode);
 
-        var key = TextureLibrary.CacheKey(Path.Combine(dir, "Tex", "Albedo_T5.png"), TextureOptions.Albedo);
+        var key = TextureLibrary.CacheKey(Path.Combine(dir, "Tex", "Albedo@T5.png"), TextureOptions.Albedo);
         Assert.True(TextureLibrary.TryGetCached(key, out var tex));
-        Assert.Equal(("Albedo_T5", 16, TextureFormat.DXT1, 5), (tex.name, tex.width, tex.format, tex.mipmapCount));
+        Assert.Equal(("Albedo@T5", 16, TextureFormat.DXT1, 5), (tex.name, tex.width, tex.format, tex.mipmapCount));
         Assert.Matches(@"Initialization complete .* [1-9]\d* texture\(s\).*managed pipeline.*load mode Eager.*compression on, [1-9]\d* compressed", log);
         Assert.True(SkinManager.TryGetGroup("t5.tex", out var group));
         Assert.True(group.TryGetMeshTarget("T5_Mesh", "", out var mesh));
-        Assert.Equal("T5Mesh", mesh.ResolvedMesh?.name);
+        Assert.True(group.TryGetMeshTarget("T5_Mesh2", "", out var mesh2));
+        Assert.Equal(("T5Mesh", "T5Mesh2"), (mesh.ResolvedMesh!.name, mesh2.ResolvedMesh!.name));
+        Assert.True(mesh.ResolvedMesh != null, "a later mesh target's load leaves the earlier mesh loaded");
         RemoveAndReload(dir);
     }
 
@@ -228,6 +233,7 @@ public class SkinsFromDiskTests
         Assert.Equal((TextureFormat.DXT1, true, 32 + 8 + 8 + 8), Prepare(8, 8, 255, true));
         Assert.Equal((TextureFormat.DXT5, false, 64), Prepare(8, 8, 100, false));
         Assert.Equal((TextureFormat.DXT1, false, 3 * 8), Prepare(12, 4, 255, true));
+        Assert.Equal((TextureFormat.DXT1, true, 32 + 16 + 8 + 8 + 8), Prepare(16, 4, 255, true));
         Assert.Equal((TextureFormat.RGBA32, false, 6 * 6 * 4), Prepare(6, 6, 255, true));
         Assert.Equal((TextureFormat.RGBA32, true, (64 + 16 + 4 + 1) * 4), Prepare(8, 8, 255, true, compress: false));
 
@@ -256,10 +262,16 @@ public class SkinsFromDiskTests
             var texture = TextureMacro.Resolve($"@{macro.Name}({string.Join(",", macro.Parameters.Select(_ => "1"))})[8,4]");
             Assert.Equal((8, 4), (texture.width, texture.height));
         }
-        var grey = TextureMacro.Resolve("@GREY(128)[8,8]");
-        var pixels = (Color32[])typeof(Texture2D).GetField("_pixels", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(grey);
+        Color32[] Pixels(Texture2D tex) => (Color32[])typeof(Texture2D).GetField("_pixels", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tex);
+        var pixels = Pixels(TextureMacro.Resolve("@GREY(128)[8,8]"));
         Assert.Equal(64, pixels.Length);
         Assert.All(pixels, p => Assert.Equal((128, 128, 128, 255), (p.r, p.g, p.b, p.a)));
+        // Decimals read the same under a culture that writes them with a comma.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        var half = Pixels(TextureMacro.Resolve("@RGBA(0.5,0.25,0,1)[4,4]"))[0];
+        CultureInfo.CurrentCulture = culture;
+        Assert.Equal((128, 64, 0, 255), (half.r, half.g, half.b, half.a));
 
         foreach (var (bad, warning) in new[] { ("@GREY(128)[0,8]", "Invalid macro size 0x8"), ("@T5NOPE", "Unknown macro: '@T5NOPE'"), ("@RGBA(1,0)", "@RGBA requires 4 arguments") })
             Assert.Contains(warning, LogOf(() => Assert.Null(TextureMacro.Resolve(bad))));

@@ -15,6 +15,11 @@ public class ColliderDebugDraw : MonoBehaviour
         _mat = new Material(Shader.Find("Hidden/Internal-Colored"));
     }
 
+    private void OnDestroy()
+    {
+        if (_mat != null) Destroy(_mat);
+    }
+
     /// <summary>
     /// OnRenderObject runs after the cameras render. Corners go through TransformPoint so the
     /// outline follows the object's position, rotation and scale in world space.
