@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
 using BepInEx.Unity.IL2CPP.Logging;
-using Clonesoft.Json.Linq;
+using Newtonsoft.Json.Linq;
 using HarmonyLib;
 using Il2CppInterop.Runtime.Injection;
 using Skins.Data;

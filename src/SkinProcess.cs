@@ -1,7 +1,7 @@
 using Skins.Data;
 using Skins.Config;
 using Skins.Patches;
-using Clonesoft.Json;
+using Newtonsoft.Json;
 using Skins.Manifest;
 using Skins.Textures;
 using BepInEx.Unity.IL2CPP.Utils.Collections;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
-using Clonesoft.Json;
+using Newtonsoft.Json;
 
 using Skins.Utils;
 

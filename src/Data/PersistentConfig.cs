@@ -1,5 +1,5 @@
 using System.IO;
-using Clonesoft.Json;
+using Newtonsoft.Json;
 using Skins.Utils;
 
 namespace Skins.Data;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Clonesoft.Json;
+using Newtonsoft.Json;
 using Skins.Manifest;
 using Skins.Textures;
 using Skins.Utils;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
-using Clonesoft.Json;
+using Newtonsoft.Json;
 
 namespace Skins.Data;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Clonesoft.Json;
+using Newtonsoft.Json;
 
 using Skins.Utils;
 

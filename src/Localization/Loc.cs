@@ -5,7 +5,7 @@ using System.IO;
 using GameData;
 using HarmonyLib;
 using UnityEngine;
-using Clonesoft.Json;
+using Newtonsoft.Json;
 
 using Localization;
 using Skins.Interop;

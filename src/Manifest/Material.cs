@@ -1,5 +1,5 @@
-using Clonesoft.Json;
-using Clonesoft.Json.Linq;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Skins.Config;
 using Skins.Textures;
 using Skins.Utils;

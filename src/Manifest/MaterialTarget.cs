@@ -1,4 +1,4 @@
-using Clonesoft.Json;
+using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.IO;

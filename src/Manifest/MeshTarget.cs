@@ -1,4 +1,4 @@
-using Clonesoft.Json;
+using Newtonsoft.Json;
 using Skins.Config;
 using Skins.Meshes;
 using System.Collections.Generic;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 
-using Clonesoft.Json;
+using Newtonsoft.Json;
 
 using Skins.Data;
 using Skins.Localization;

@@ -1,4 +1,4 @@
-using Clonesoft.Json;
+using Newtonsoft.Json;
 using UnityEngine;
 
 namespace Skins.Textures;

@@ -1,6 +1,6 @@
 using Skins.Interop;
 using Skins.Manifest;
-using Clonesoft.Json;
+using Newtonsoft.Json;
 using System;
 using System.IO;
 
@@ -36,7 +36,7 @@ namespace Skins.Utils
         }
     }
 
-    public class SkinsContractResolver : Clonesoft.Json.Serialization.DefaultContractResolver
+    public class SkinsContractResolver : Newtonsoft.Json.Serialization.DefaultContractResolver
     {
         /// <summary>
         /// Properties typed as IMaterialProperty are read through MaterialPropertyConverter. All
