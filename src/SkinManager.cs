@@ -165,7 +165,7 @@ public static class SkinManager
             yield return null;
         }
 
-        var manifests = Utils.FileUtils.FileInEachSubdirectory(path, "manifest.skingroup.json").ToList();
+        var manifests = Utils.FileUtils.FileInEachSubdirectory(path, SkinGroup.ManifestFileName).ToList();
         var total = manifests.Count;
         for(var current = 0; current < total; current++)
         {
@@ -218,7 +218,7 @@ public static class SkinManager
 
         foreach (var sub in Directory.GetDirectories(path))
         {
-            var manifestPath = Path.Combine(sub, "manifest.skingroup.json");
+            var manifestPath = Path.Combine(sub, SkinGroup.ManifestFileName);
             if (!File.Exists(manifestPath))
             {
                 Logger.Debug($"[SkinManager] NormalizeFolder: no manifest found in '{sub}', skipping.");
@@ -589,7 +589,7 @@ public static class SkinManager
                 return skinGroup;
             }
             PersistentConfig<UserConfig>.Instance.CurrentSkinConfig.OfflineGear[gearPersistentId] =
-                "10chambers.vanilla";
+                SkinGroup.VanillaGroupGuid;
             PersistentConfig<UserConfig>.Save();
         }
         

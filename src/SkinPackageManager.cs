@@ -176,7 +176,7 @@ namespace Skins
             {
                 // A subfolder without this manifest is left in place, not deleted, so InstallAll
                 // still counts it and moves it.
-                var manifestPath = Path.Combine(groupDir, "manifest.skingroup.json");
+                var manifestPath = Path.Combine(groupDir, SkinGroup.ManifestFileName);
                 if (!File.Exists(manifestPath))
                 {
                     Logger.Debug($"[SkinPackageManager] NormalizeFolder: no manifest found in '{groupDir}', skipping.");

@@ -11,7 +11,7 @@ namespace Skins.Data;
 
 public class GearDumpFile
 {
-    [JsonProperty("version")] public string Version { get; set; } = "0.11.1";
+    [JsonProperty("version")] public string Version { get; set; } = Plugin.VERSION;
     [JsonProperty("updatedAt")] public string UpdatedAt { get; set; } = DateTime.UtcNow.ToString("o");
     [JsonProperty("materials")] public List<GearDumpMaterial> Materials { get; set; } = new();
 }
@@ -28,7 +28,7 @@ public class GearDumpGearRef
 {
     [JsonProperty("offlineGearId")] public uint   OfflineGearId { get; set; }
     [JsonProperty("name")]          public string Name        { get; set; } = "";
-    [JsonProperty("rundownName")]   public string RundownName { get; set; } = "__vanilla__";
+    [JsonProperty("rundownName")]   public string RundownName { get; set; } = ModData.VanillaRundownKey;
 }
 
 public static class GearDump

@@ -16,7 +16,7 @@ public static class ModData
     /// </summary>
     public static readonly string DataFolder = Path.GetFullPath(Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-        "io.zallerex.gtfo.Skins"));
+        Plugin.GUID));
 
     public static readonly string SkinsFolder = Path.Combine(DataFolder, "skins");
 
@@ -33,7 +33,7 @@ public static class ModData
     /// first use fails with a TypeInitializationException.
     /// </summary>
     public static readonly string PluginFolder = Path.GetDirectoryName(
-        IL2CPPChainloader.Instance.Plugins["io.zallerex.gtfo.Skins"].Location);
+        IL2CPPChainloader.Instance.Plugins[Plugin.GUID].Location);
 
     public static readonly string ResourcesFolder = Path.Combine(PluginFolder, "Resources");
 
@@ -52,7 +52,7 @@ public static class ModData
     public static void Initialize()
     {
         SetupEnvironment();
-        if (PluginUtils.IsPluginLoaded("com.dak.MTFO"))
+        if (PluginUtils.IsPluginLoaded(Plugin.GUID_MTFO))
         {
             LoadMtfoInfo();
         }

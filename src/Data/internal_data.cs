@@ -17,7 +17,7 @@ public class InternalData
     public const string FileName = "internal_data.json";
 
     [JsonProperty("version")]
-    public string Version { get; set; } = "0.11.1";
+    public string Version { get; set; } = Plugin.VERSION;
 
     [JsonProperty("generatedAt")]
     public string GeneratedAt { get; set; } = System.DateTime.UtcNow.ToString("o");
@@ -38,10 +38,10 @@ public class InternalData
     public List<TextureOptionsPresetDescriptor> TextureOptionPresets { get; set; } = new();
 
     [JsonProperty("gearDumpFile")]
-    public string GearDumpFile { get; set; } = "internal_data_gear_dump.json";
+    public string GearDumpFile { get; set; } = GearDump.FileName;
 
     [JsonProperty("meshDumpFile")]
-    public string MeshDumpFile { get; set; } = "internal_data_mesh_dump.json";
+    public string MeshDumpFile { get; set; } = MeshDump.FileName;
 
     [JsonProperty("shaderProperties")]
     public Dictionary<string, List<ShaderPropertyDescriptor>> ShaderProperties { get; set; } = new();
@@ -81,7 +81,7 @@ public class InternalData
                 new TextureOptionsPresetDescriptor { Name = "DataNoMips", Linear = true, Mipmaps = false }
             },
 
-            GearDumpFile = "internal_data_gear_dump.json",
+            GearDumpFile = GearDump.FileName,
             MeshDumpFile = MeshDump.FileName,
             ShaderProperties = MakeShaderProperties()
         };

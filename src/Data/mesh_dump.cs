@@ -132,7 +132,7 @@ public static class MeshDump
 
 public class MeshDumpFile
 {
-    [JsonProperty("version")] public string Version { get; set; } = "0.11.1";
+    [JsonProperty("version")] public string Version { get; set; } = Plugin.VERSION;
     [JsonProperty("updatedAt")] public string UpdatedAt { get; set; } = System.DateTime.UtcNow.ToString("o");
     [JsonProperty("meshes")] public List<MeshDumpEntry> Meshes { get; set; } = new();
 }
@@ -148,5 +148,5 @@ public class MeshDumpGearRef
 {
     [JsonProperty("offlineGearId")] public uint OfflineGearId { get; set; } = 0;
     [JsonProperty("name")] public string Name { get; set; } = "";
-    [JsonProperty("rundownName")] public string RundownName { get; set; } = "__vanilla__";
+    [JsonProperty("rundownName")] public string RundownName { get; set; } = ModData.VanillaRundownKey;
 }

@@ -78,7 +78,7 @@ public static class Loc
 
             var textBlock = new TextDataBlock
             {
-                name            = $"io.zallerex.gtfo.Skins.{blockName}",
+                name            = $"{Plugin.GUID}.{blockName}",
                 internalEnabled = true,
                 persistentID    = newId
             };

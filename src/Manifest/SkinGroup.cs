@@ -102,7 +102,7 @@ public class SkinGroup
         }
         
         // Every target file under the manifest folder, including subfolders, belongs to this pack.
-        foreach (var targetPath in FileUtils.FilesWithExtensionRecursive(manifestDir, ".mattarget.json"))
+        foreach (var targetPath in FileUtils.FilesWithExtensionRecursive(manifestDir, MaterialTarget.ManifestExtension))
         {
             var mat = JsonUtils.DeserializeFromFile<MaterialTarget>(targetPath);
             if (mat == null)
@@ -114,7 +114,7 @@ public class SkinGroup
             MaterialTargets.Add(mat.Initialize(targetPath, this));
         }
         
-        foreach (var targetPath in FileUtils.FilesWithExtensionRecursive(manifestDir, ".meshtarget.json"))
+        foreach (var targetPath in FileUtils.FilesWithExtensionRecursive(manifestDir, MeshTarget.ManifestExtension))
         {
             var mesh = JsonUtils.DeserializeFromFile<MeshTarget>(targetPath);
             if (mesh == null)

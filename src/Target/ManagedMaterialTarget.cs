@@ -159,7 +159,7 @@ namespace Skins.Target
                 {
                     // A saved guid that no longer exists is reset to the vanilla group, so later
                     // updates stop failing on it.
-                    PersistentConfig<UserConfig>.Instance!.CurrentSkinConfig.OfflineGear[OwnerOfflineGearId] = "10chambers.vanilla";
+                    PersistentConfig<UserConfig>.Instance!.CurrentSkinConfig.OfflineGear[OwnerOfflineGearId] = SkinGroup.VanillaGroupGuid;
                     Logger.Warn($"[{nameof(ManagedMaterialTarget)}] Reverted to vanilla skin group for OfflineGearID={OwnerOfflineGearId}");
                 }
                 return false;

@@ -3,6 +3,7 @@ using Gear;
 using HarmonyLib;
 using Player;
 using Skins.Assets;
+using Skins.Manifest;
 using Skins.Utils;
 
 namespace Skins.Target;
@@ -44,7 +45,7 @@ public class ShellSkinning
         }
         // Vanilla-skinned gear keeps using the shared caliber pools, and it also loses any custom
         // pool it held, because that pool was freed above.
-        if (group.Guid == "10chambers.vanilla")
+        if (group.Guid == SkinGroup.VanillaGroupGuid)
         {
             Logger.Debug($"[ShellSkinning] SetupPoolForGear: skin group is vanilla, skipping custom pool setup");
             return false;

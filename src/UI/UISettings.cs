@@ -138,13 +138,12 @@ public class UISettings
             OnSettingsReloadSkinsSettings);
 
         AddHeader(instance, window, items, "settings.page.info.header");
-        AddTextDisplay(instance, window, items, "settings.page.info.version.label", "v0.11.1");
+        AddTextDisplay(instance, window, items, "settings.page.info.version.label", $"v{Plugin.VERSION}");
         // The region returned here becomes the shared status line used by every Show and Hide call
         // below. If it is null, those calls do nothing.
         ThMessageBox = AddTextRegion(instance, window, items, "settings.page.info.credits.label");
 
-        // The second argument is the spacing between items, matching Layout.ItemPadding (5).
-        window.SetContentItems(items, 5f);
+        window.SetContentItems(items, Layout.ItemPadding);
         
         // register lifecycle hooks
         if (SettingsWindowLifecycle != null)
@@ -737,7 +736,7 @@ public class UISettings
         if (popupAnchor != null)
             _popupWindow.transform.position = popupAnchor.position;
 
-        _popupWindow.SetContentItems(popupContentItems, 5f);
+        _popupWindow.SetContentItems(popupContentItems, Layout.ItemPadding);
         _popupWindow.SetVisible(true);
     }
     
