@@ -599,7 +599,7 @@ public static class SkinManager
    /// <summary>
    /// Returns the first <see cref="SkinGroup"/> whose <see cref="SkinGroup.Conditions"/> match <paramref name="ctx"/>,
    /// or null if none do. Used by <see cref="ManagedGroupTarget.Awake"/> to apply any gear-independent skin
-   /// group matching a target context, e.g. one with no <see cref="eConditionType.FromOfflineGear"/> condition.
+   /// group matching a target context, e.g. one with no <see cref="SkinGroupFilterType.OfflineGearPersistentID"/> condition.
    /// </summary>
    public static SkinGroup? GetAnyMatchingGroup(TargetContext ctx)
    {

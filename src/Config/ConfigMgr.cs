@@ -66,11 +66,11 @@ namespace Skins.Config
             const string ConfFileName = "Skins.cfg";
             var confPath = Path.Combine(Paths.ConfigPath, ConfFileName);
 
-            (string sectionHeader, int section) tmp;
+            (string header, int number) section;
             // Numbered sections count up from 1, so the first one is "(1) Loading / 加载". Letter
             // sections leave the counter untouched.
-            void StartSect(string title) => tmp.sectionHeader = $"({++tmp.section}) {title}";
-            void StartVSect(char label, string title) => tmp.sectionHeader = $"({label}) {title}";
+            void StartSect(string title) => section.header = $"({++section.number}) {title}";
+            void StartVSect(char label, string title) => section.header = $"({label}) {title}";
             
             Logger.Info("cfgPath = " + confPath);
             // The second argument makes BepInEx save the file when it is created, so a missing
@@ -110,24 +110,24 @@ namespace Skins.Config
             };
 
             // Starts at 0 so that the first StartSect produces section 1.
-            tmp.section = 0;
+            section.number = 0;
 
             StartSect("Loading / 加载");
-            SkinLoadModeConf = Conf.Bind<eSkinLoadMode>(tmp.sectionHeader, "Skin Load Mode", eSkinLoadMode.Compatible, "When skin textures and meshes are loaded into memory. Eager: everything from every installed skin group at startup (most memory, slowest startup). Compatible: the active skin plus every other skin group compatible with each equipped item, as items spawn (swapping skins is instant). Active: only what an equipped item's active skin actually uses (least memory; a swap loads in the background).");
-            SkinUnloadModeConf = Conf.Bind<eSkinUnloadMode>(tmp.sectionHeader, "Skin Unload Mode", eSkinUnloadMode.Idle, "When a texture or mesh that nothing references anymore is freed. Immediate: right away. Idle: after 'Unload Idle Seconds' without a reference, so browsing skins doesn't reload them constantly. Ignored in Eager load mode (nothing is ever unloaded).");
-            UnloadIdleSecondsConf = Conf.Bind<int>(tmp.sectionHeader, "Unload Idle Seconds", 60, "For 'Skin Unload Mode' = Idle: how long a texture or mesh may sit unreferenced before it is freed.");
+            SkinLoadModeConf = Conf.Bind<eSkinLoadMode>(section.header, "Skin Load Mode", eSkinLoadMode.Compatible, "When skin textures and meshes are loaded into memory. Eager: everything from every installed skin group at startup (most memory, slowest startup). Compatible: the active skin plus every other skin group compatible with each equipped item, as items spawn (swapping skins is instant). Active: only what an equipped item's active skin actually uses (least memory; a swap loads in the background).");
+            SkinUnloadModeConf = Conf.Bind<eSkinUnloadMode>(section.header, "Skin Unload Mode", eSkinUnloadMode.Idle, "When a texture or mesh that nothing references anymore is freed. Immediate: right away. Idle: after 'Unload Idle Seconds' without a reference, so browsing skins doesn't reload them constantly. Ignored in Eager load mode (nothing is ever unloaded).");
+            UnloadIdleSecondsConf = Conf.Bind<int>(section.header, "Unload Idle Seconds", 60, "For 'Skin Unload Mode' = Idle: how long a texture or mesh may sit unreferenced before it is freed.");
             // Sets a minimum of 5 seconds for the idle grace period.
             UnloadIdleSecondsConf.AddRule(ConfigEntryRule.Min, 5);
             
             StartVSect('Y', "Data");
-            DumpGearTreeConf = Conf.Bind<bool>(tmp.sectionHeader, "Dump Player Gear Tree", false, "Dump player gear tree for debugging and development purposes (in '" + ModData.DataFolder + "')");
+            DumpGearTreeConf = Conf.Bind<bool>(section.header, "Dump Player Gear Tree", false, "Dump player gear tree for debugging and development purposes (in '" + ModData.DataFolder + "')");
 
             StartVSect('Z', "Dev");
-            EnableHotReloadKeyConf = Conf.Bind<bool>(tmp.sectionHeader, "Enable Hot Reload Key", false, "Use a key to hot reload skins (this can also be done by pressing the 'Reload Skins' button in game settings!)");
-            HotReloadKeyConf = Conf.Bind<KeyCode>(tmp.sectionHeader, "Hot Reload Key", KeyCode.F7, "When 'Enable Hot Reload Key' is true, use this key to reload skins.");
-            DebugConf = Conf.Bind<bool>(tmp.sectionHeader, "Enable Debug Logs", false, "debug logging");
+            EnableHotReloadKeyConf = Conf.Bind<bool>(section.header, "Enable Hot Reload Key", false, "Use a key to hot reload skins (this can also be done by pressing the 'Reload Skins' button in game settings!)");
+            HotReloadKeyConf = Conf.Bind<KeyCode>(section.header, "Hot Reload Key", KeyCode.F7, "When 'Enable Hot Reload Key' is true, use this key to reload skins.");
+            DebugConf = Conf.Bind<bool>(section.header, "Enable Debug Logs", false, "debug logging");
             // The default is empty, so every dev flag starts off.
-            DevOptsConf = Conf.Bind<string>(tmp.sectionHeader, "Dev Options", "", "Space-separated flags for development purposes. --NoCompress: don't compress textures on import. --NoNormalize: don't rename skin group folders to their GUID on launch (can hide duplicate-GUID issues on the file system or cause folder name collisions across authors). --NoMove: don't move skins from the per-profile folder ('" + ModData.PerProfileSkinsFolder + "') to the global folder ('" + ModData.SkinsFolder + "') on launch. --LegacyLoad: decode and compress textures with Unity's own LoadImage/Compress on the main thread instead of the multi-threaded managed pipeline.");
+            DevOptsConf = Conf.Bind<string>(section.header, "Dev Options", "", "Space-separated flags for development purposes. --NoCompress: don't compress textures on import. --NoNormalize: don't rename skin group folders to their GUID on launch (can hide duplicate-GUID issues on the file system or cause folder name collisions across authors). --NoMove: don't move skins from the per-profile folder ('" + ModData.PerProfileSkinsFolder + "') to the global folder ('" + ModData.SkinsFolder + "') on launch. --LegacyLoad: decode and compress textures with Unity's own LoadImage/Compress on the main thread instead of the multi-threaded managed pipeline.");
         }
 
         public static bool Processed { get; private set; } = false;

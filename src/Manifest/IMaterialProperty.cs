@@ -28,7 +28,7 @@ public interface IMaterialProperty
     /// <summary>
     /// Called once each time a manifest is loaded, with the directory that manifest came from.
     /// Set up anything that reads from disk relative to it. The manifest materials are not
-    /// available here (see <see cref="SkinRegistry"/>), so do not apply anything.
+    /// available here (see <see cref="SkinManager"/>), so do not apply anything.
     /// </summary>
     void Initialize(string dirBase, string propertyName) { }
 

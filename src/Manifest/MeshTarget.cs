@@ -35,7 +35,7 @@ namespace Skins.Manifest
         [JsonIgnore]
         public const string ManifestExtension = ".meshtarget.json";
 
-        // runtime ata
+        // runtime data
 
         [JsonIgnore]
         public SkinGroup Group { get; private set; } = null!;
@@ -87,11 +87,11 @@ namespace Skins.Manifest
 
             // The flag is true when a mesh was already resolved. The result is logged only on the
             // first resolution, which keeps repeated acquires out of the log.
-            var wasNull = ResolvedMesh != null;
+            var wasResolved = ResolvedMesh != null;
 
             ResolvedMesh = MeshLibrary.Acquire( _absPath, BundleAssetPath, owner );
 
-            if ( !wasNull )
+            if ( !wasResolved )
             {
                 LogLoadResult();
             }

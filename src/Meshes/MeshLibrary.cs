@@ -7,19 +7,19 @@ namespace Skins.Meshes;
 /// Shared store for custom mesh assets
 ///
 /// This class exists so custom mesh assets live independently of gear game objects.
-/// Mesh assets are assigned to gear meshes via <see cref="StaticMeshTarget" /> but the actual mesh object
+/// Mesh assets are assigned to gear meshes via <see cref="Manifest.MeshTarget" /> but the actual mesh object
 /// still belongs to the AssetBundle, not to the target game object's instance.
 ///
 /// A reference counting scheme is used to keep track of bundles that need to kept loaded in memory.
 /// When a mesh is unloaded by all owners, the underlying bundle is marked idle, but remains loaded
-/// until a later <see cref="SweepIdle" /> call (throttled in <see cref="SkinEngine"/>).
+/// until a later <see cref="SweepIdle" /> call (throttled in <see cref="SkinProcess"/>).
 /// However, when the count goes back up, the bundle is marked busy again.
 ///
 /// </summary>
 /// <remarks>
 /// Using UnloadAssetsOnRelease flag with the assetbundle loader causes issues because the
 /// Mesh instance is destroyed immediately, requiring it to be reloaded (and destroying the
-/// gameobject assets which<see cref="StaticMeshTarget"/> is designed to avoid.
+/// gameobject assets which<see cref="Manifest.MeshTarget"/> is designed to avoid.
 /// </remarks>
 public static class MeshLibrary
 {

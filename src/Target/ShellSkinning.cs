@@ -11,7 +11,7 @@ namespace Skins.Target;
 /// <summary>
 /// Per-gear shell casing pools. Vanilla WSM has shared pools per caliber; we add
 /// 4 dedicated slots and route each gear's casings through the pool matching its
-/// ActiveSkinGroup. Eviction: oldest-used gear's pool is freed when slots run out.
+/// current skin group. Eviction: oldest-used gear's pool is freed when slots run out.
 ///
 /// Indexing pain: vanilla uses (int)ShellTypes to index m_shellPools. We use our own
 /// 0-based freePoolIdxs (0..3) and reserve position (base + poolIdx) on that array,
@@ -449,7 +449,7 @@ public class ShellSkinning
 
     // ------------------------------------------------------------------ WeaponShellManager
 
-    /// <summary>Injects custom shell pools for skination.</summary>
+    /// <summary>Injects custom shell pools for skinning.</summary>
     [HarmonyPatch(typeof(WeaponShellManager), nameof(WeaponShellManager.SetupPools)), HarmonyWrapSafe, HarmonyPostfix]
     private static void Postfix__WeaponShellManager_SetupPools(WeaponShellManager __instance)
     {

@@ -79,11 +79,11 @@ namespace Skins.Utils
             if (idRange == null)
                 return false;
 
-            uint type_id = idRange.GetCompID(Gear.eGearComponent.WeaponShellCasing);
-            if (WeaponShellCasingDataBlock.HasBlock(type_id))
+            uint typeId = idRange.GetCompID(Gear.eGearComponent.WeaponShellCasing);
+            if (WeaponShellCasingDataBlock.HasBlock(typeId))
             {
-                var gd = WeaponShellCasingDataBlock.GetBlock(type_id);
-                type = gd.ShellCasingType;
+                var block = WeaponShellCasingDataBlock.GetBlock(typeId);
+                type = block.ShellCasingType;
                 return true;
             }
 

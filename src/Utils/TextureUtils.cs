@@ -53,12 +53,12 @@ namespace Skins.Utils
         }
 
         /// <summary>
-        /// The listed slots get their green channel flipped, and every other slot is left as is.
+        /// The listed slots hold data, not colour, so they are sampled linear; every other slot is sRGB.
         /// Mip maps follow the user config and are off when no config is loaded.
         /// </summary>
         public static TextureOptions InferOptionsFromSlot(string slot)
         {
-            bool flipNormalGreenChannel = slot switch
+            bool linear = slot switch
             {
                 "_BumpMap" or "_MetallicGlossMap" or "_AOCurveTex"
                 or "_SpecGlossMap" or "_HeightMap"
@@ -67,7 +67,7 @@ namespace Skins.Utils
             };
 
             var enableMipMaps = Data.PersistentConfig<Data.UserConfig>.Instance?.PluginConfig.EnableMipMaps ?? false;
-            return new TextureOptions(flipNormalGreenChannel, enableMipMaps);
+            return new TextureOptions(linear, enableMipMaps);
         }
     }
 }

@@ -40,7 +40,7 @@ namespace skins
 		#region "Main"
 		[STAThread()]public static void Main()
 		{
-			Application.Run((Form) new Form1());
+			Application.Run(new Form1());
 		}
 		#endregion
 		//Required by the Windows Form Designer
@@ -107,15 +107,15 @@ namespace skins
 		#region "Buttons"
         private void Button1_Click(object sender, System.EventArgs e)
         {
-            int c = 5;
-            int R = 10;
+            int columns = 5;
+            int rows = 10;
 
-            // Fixed width is 25 + 125 + 150 - 25, so the bottom pieces meet exactly; with c = 5
+            // Fixed width is 25 + 125 + 150 - 25, so the bottom pieces meet exactly; with columns = 5
             // the width is 400.
-            this.PictureBox1.Width = (c * 25) + 275;
-            // A 20 px title strip, R rows of 29 px and a 38 px bottom strip; with R = 10 the
+            this.PictureBox1.Width = (columns * 25) + 275;
+            // A 20 px title strip, a 29 px strip per row and a 38 px bottom strip; with rows = 10 the
             // height is 348.
-            this.PictureBox1.Height = (R * 29) + 20 + 38;
+            this.PictureBox1.Height = (rows * 29) + 20 + 38;
 
             int srcX = 0;
             int srcY = 0;
@@ -124,7 +124,7 @@ namespace skins
             srcX = 153; srcY = 0;
             SetImage(this.PictureBox1, this.PictureBox1.Width - 25, 0, 25, 20, this.picSrcPlEdit, ref srcX, ref srcY);
 
-            for (int r = 1; r <= R; r++)
+            for (int r = 1; r <= rows; r++)
             {
                 // Source coordinates are passed by ref, so they are set again before every call
                 // rather than reused.
@@ -136,7 +136,7 @@ namespace skins
                 SetImage(this.PictureBox1, this.PictureBox1.Width - 25, 20 + (r - 1) * 29, 25, 29, this.picSrcPlEdit, ref srcX, ref srcY);
             }
 
-            for (int l = 1; l <= c; l++)
+            for (int l = 1; l <= columns; l++)
             {
                 srcX = 179; srcY = 0;
                 // Middle bottom tiles run from x = 125 up to Width - 150, filling the gap between
@@ -145,8 +145,8 @@ namespace skins
 
             }
 
-            // c + 9 tiles cover x = 25 up to Width - 25, the span between the two top corners.
-            for (int l = 1; l <= c + 9; l++)
+            // columns + 9 tiles cover x = 25 up to Width - 25, the span between the two top corners.
+            for (int l = 1; l <= columns + 9; l++)
             {
                 srcX = 127; srcY = 0;
                 SetImage(this.PictureBox1, l * 25, 0, 25, 20, this.picSrcPlEdit, ref srcX, ref srcY);
