@@ -24,8 +24,7 @@ internal static class Logger
 
     private static string Format(object data)
     {
-        var formatted = data.ToString();
-        return formatted;
+        return data.ToString();
     }
 
     public static void Debug(object msg)

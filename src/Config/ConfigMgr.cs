@@ -88,7 +88,7 @@ namespace Skins.Config
                 ConfigWatcher.EnableRaisingEvents = false;
                 // Waits for the editor to finish writing before the file is read.
                 await Task.Delay(500);
-                Logger.Debug($"Reloading config...");
+                Logger.Debug("Reloading config...");
                 try
                 {
                     Conf.Reload();

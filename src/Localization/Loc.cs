@@ -51,11 +51,9 @@ public static class Loc
         // 67676769.
         uint GetNextId()
         {
-            uint x = id;
-            id = x + 1;
+            id++;
             while (GameDataBlockBase<TextDataBlock>.HasBlock(id)) {
-                x = id;
-                id = x + 1;
+                id++;
             }
             return id;
         }

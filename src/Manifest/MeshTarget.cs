@@ -44,7 +44,7 @@ namespace Skins.Manifest
         private string? _absPath;
 
         [JsonIgnore]
-        public UnityEngine.Mesh? ResolvedMesh { get; private set; }
+        public Mesh? ResolvedMesh { get; private set; }
 
         public MeshTarget Initialize(string manifestPath, SkinGroup group)
         {

@@ -280,7 +280,7 @@ public class SkinGroupFilter
                 // A non-numeric value logs and counts as no match; a missing gear id on the
                 // context never equals a parsed id.
                 if (int.TryParse(Value, out var wantedId))
-                    result = (long?)ctx.OfflineGearId == wantedId;
+                    result = ctx.OfflineGearId == wantedId;
                 else
                     Logger.Warn($"[SkinGroupFilter] Invalid OfflineGearPersistentID value '{Value}'");
                 break;

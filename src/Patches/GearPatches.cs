@@ -32,9 +32,7 @@ public class GearPatches
         }
         var cleanedName = __instance.name.Replace("GearPartHolder_", "");
 
-        // The null-conditional here is redundant after the check above, but the
-        // PlayfabItemInstanceId null check is needed.
-        if (__instance.GearIDRange?.PlayfabItemInstanceId == null)
+        if (__instance.GearIDRange.PlayfabItemInstanceId == null)
         {
             Logger.Warn("Failed to extract gear ID for '" + cleanedName + "', PlayfabItemInstanceId is null");
             return;

@@ -47,7 +47,7 @@ public class ShellSkinning
         // pool it held, because that pool was freed above.
         if (group.Guid == SkinGroup.VanillaGroupGuid)
         {
-            Logger.Debug($"[ShellSkinning] SetupPoolForGear: skin group is vanilla, skipping custom pool setup");
+            Logger.Debug("[ShellSkinning] SetupPoolForGear: skin group is vanilla, skipping custom pool setup");
             return false;
         }
 
@@ -453,7 +453,7 @@ public class ShellSkinning
     [HarmonyPatch(typeof(WeaponShellManager), nameof(WeaponShellManager.SetupPools)), HarmonyWrapSafe, HarmonyPostfix]
     private static void Postfix__WeaponShellManager_SetupPools(WeaponShellManager __instance)
     {
-        Logger.Debug($"<color=green>WeaponShellManager.SetupPools</color> [END]");
+        Logger.Debug("<color=green>WeaponShellManager.SetupPools</color> [END]");
         SetupCustomPools(__instance);
     }
 }

@@ -102,7 +102,7 @@ public class UISettings
 
     private static void PopulateSettings(CM_PageSettings instance, CM_ScrollWindow window)
     {
-        Il2Cpp.List<iScrollWindowContent>? items = new();
+        Lst items = new();
         
         AddHeader(instance, window, items, "settings.page.general.header");
         // Falls back to true when no config instance is loaded. The setter then ignores the
@@ -594,7 +594,7 @@ public class UISettings
         
         if (displayGo.GetComponentInChildren<TextMeshPro>() is not {} tmp) return null;
         
-        tmp?.SetText(initialText);
+        tmp.SetText(initialText);
         return new(tmp);
     }
     
@@ -721,13 +721,11 @@ public class UISettings
             if (iface != null)
                 popupContentItems.Add(iface);
 
-            // Each callback is given its own copy of the option value.
-            var capturedValue = optVal;
             popupItem.SetEvents(
                 onClick: _ =>
                 {
-                    setter(capturedValue);
-                    refreshButton(capturedValue);
+                    setter(optVal);
+                    refreshButton(optVal);
                     // The popup closes once a choice has been applied.
                     _popupWindow!.SetVisible(false);
                 });

@@ -46,10 +46,7 @@ namespace Skins.Utils
 
         public static Sprite SpriteFromTexture2D(this Texture2D tex)
         {
-            var width = (float)tex.width;
-            var height = (float)tex.height;
-
-            return Sprite.Create(tex, new Rect(0, 0, width, height), new Vector2(0.5f, 0.5f));
+            return Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0.5f, 0.5f));
         }
 
         /// <summary>

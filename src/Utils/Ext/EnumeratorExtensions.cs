@@ -21,8 +21,7 @@ public static class EnumeratorExtensions
             // Advance
             if (top.MoveNext())
             {
-                var current = top.Current as IEnumerator;
-                if (current != null)
+                if (top.Current is IEnumerator current)
                 {
                     stack.Push(current);
                 }
